@@ -198,6 +198,7 @@ namespace SuperBattleGolfChaosMod
             private readonly Lobby lobby;
             public SteamLink(Lobby lobby) { this.lobby = lobby; }
             public override string Kind { get { return "Steam"; } }
+            public override ulong Id { get { return lobby.Id.Value; } }
             public override bool IAmOwner { get { return lobby.Owner.Id.Value == Steamworks.SteamClient.SteamId.Value; } }
             public override string Get(string key) { return lobby.GetData(key); }
             /// <summary>

@@ -7,6 +7,17 @@ using UnityEngine;
 
 namespace SuperBattleGolfChaosMod
 {
+    public class SeeingDoubleEvent : RandomEvent
+    {
+        public static bool On;
+        public override string Id { get { return "SeeingDouble"; } }
+        public override string Name { get { return "Seeing Double"; } }
+        public override string Banner { get { return "SEEING DOUBLE!"; } }
+        public override string Subtitle { get { return "Decoys surround every ball. A swing pops them"; } }
+        public override void Begin() { On = true; }
+        public override void End() { On = false; }
+    }
+
     // Every ball gets four decoys scattered nearby. Decoys go away when anyone swings at the ball
     public class SeeingDouble : MonoBehaviour
     {

@@ -15,7 +15,8 @@ namespace SuperBattleGolfChaosMod
     public class WanderingHole : MonoBehaviour
     {
         /// <summary>
-        /// Not used in the code shown here.
+        /// The biggest hole size while the wandering hole is on; GolfHole_Resize_Patch.Apply caps
+        /// the size it settles to this.
         /// </summary>
         public const float MaxHoleScale = 5f;
         public const int MinRadius = 3, MaxRadius = 15;

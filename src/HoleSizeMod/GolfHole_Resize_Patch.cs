@@ -103,6 +103,10 @@ namespace HoleSizeMod
             if (!enabled)
                 scale = 1f;
 
+            // The wandering hole keeps the holes it moves at most MaxHoleScale wide.
+            if (walkingEarly && !fromHost)
+                scale = Mathf.Min(scale, SuperBattleGolfChaosMod.WanderingHole.MaxHoleScale);
+
             Plugin.CurrentHoleScale = scale;
             PauseRulesSummary.Refresh();
 
@@ -209,10 +213,10 @@ namespace HoleSizeMod
             float lipMultiplier = 1f + blackHoleMargin / Mathf.Max(0.01f, geometricOpening);
 
             // Uniform XZ
-            Vector3 localScale = holeT.localScale;
-            localScale.x *= scale;
-            localScale.z *= scale;
-            holeT.localScale = localScale;
+            Vector3 widenedScale = holeT.localScale;
+            widenedScale.x *= scale;
+            widenedScale.z *= scale;
+            holeT.localScale = widenedScale;
 
             // Children other than the triggers and backup colliders get the XZ scale divided out,
             // so they keep their world size and place under the widened hole.

@@ -1,5 +1,4 @@
 using HoleSizeMod;
-using SuperBattleGolfChaosMod.Features;
 using UnityEngine;
 
 namespace SuperBattleGolfChaosMod.UI.Sections

@@ -7,7 +7,7 @@ namespace SuperBattleGolfChaosMod.UI.Sections
         /// <summary>
         /// Hidden outside a lobby or when the member list is empty.
         /// </summary>
-        public bool IsVisible => LobbySync.CurrentRole != LobbySync.Role.None && LobbySync.Members.Count > 0;
+        public bool IsVisible => LobbySync.CurrentRole != LobbySync.Role.Offline && LobbySync.Members.Count > 0;
 
         public void Draw()
         {
@@ -22,9 +22,8 @@ namespace SuperBattleGolfChaosMod.UI.Sections
                 }
                 else
                 {
-                    // Any version other than this exact string is shown as a warning. Keep it in
-                    // step with the mod's own version.
-                    bool mismatch = member.ModVersion != "1.37.0";
+                    // Any version other than this mod's own is shown as a warning.
+                    bool mismatch = member.ModVersion != LobbySync.ModVersion;
                     MenuStyles.ValueRow(who, "v" + member.ModVersion, mismatch ? MenuStyles.Warn : MenuStyles.Ok);
                 }
             }

@@ -1,4 +1,3 @@
-using SuperBattleGolfChaosMod.Features;
 using UnityEngine;
 
 namespace SuperBattleGolfChaosMod.UI.Sections

@@ -1,0 +1,299 @@
+// Stand-in for Unity's rendering objects as plain data: meshes, shaders, materials, renderers,
+// textures, sprites, lights, cameras, render settings. Nothing is drawn.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public class Mesh : Object
+    {
+        Vector3[] verts = Array.Empty<Vector3>();
+        public Vector3[] vertices { get => (Vector3[])verts.Clone(); set { verts = (Vector3[])value.Clone(); RecalculateBounds(); } }
+        public int[] triangles { get; set; } = Array.Empty<int>();
+        public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
+        public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
+        public Color[] colors { get; set; } = Array.Empty<Color>();
+        public Bounds bounds { get; set; }
+        public int vertexCount => verts.Length;
+        public bool isReadable => true;
+        public Mesh() { name = "Mesh"; }
+        public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
+        public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
+        public void SetTriangles(int[] t, int submesh) => triangles = t;
+        public void SetNormals(List<Vector3> n) => normals = n.ToArray();
+        public void SetUVs(int channel, List<Vector2> u) => uv = u.ToArray();
+        public void Clear() { verts = Array.Empty<Vector3>(); triangles = Array.Empty<int>(); normals = Array.Empty<Vector3>(); uv = Array.Empty<Vector2>(); }
+        public void RecalculateBounds()
+        {
+            if (verts.Length == 0) { bounds = new Bounds(); return; }
+            var b = new Bounds(verts[0], Vector3.zero);
+            foreach (var v in verts) b.Encapsulate(v);
+            bounds = b;
+        }
+        public void RecalculateNormals()
+        {
+            var n = new Vector3[verts.Length];
+            var t = triangles;
+            for (int i = 0; i + 2 < t.Length; i += 3)
+            {
+                var f = Vector3.Cross(verts[t[i + 1]] - verts[t[i]], verts[t[i + 2]] - verts[t[i]]);
+                n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f;
+            }
+            normals = n.Select(v => v.normalized).ToArray();
+        }
+        public void RecalculateTangents() { }
+        public void MarkDynamic() { }
+        public void UploadMeshData(bool markNoLongerReadable) { }
+
+        /// <summary>The unit primitives CreatePrimitive gives (bounds only).</summary>
+        internal static Mesh Primitive(PrimitiveType type)
+        {
+            var m = new Mesh { name = type.ToString() };
+            var size = type == PrimitiveType.Plane ? new Vector3(10f, 0f, 10f) : type == PrimitiveType.Quad ? new Vector3(1f, 1f, 0f)
+                : type == PrimitiveType.Capsule ? new Vector3(1f, 2f, 1f) : type == PrimitiveType.Cylinder ? new Vector3(1f, 2f, 1f) : Vector3.one;
+            var h = size * 0.5f;
+            m.vertices = new[] { -h, h };
+            return m;
+        }
+    }
+
+    public class Shader : Object
+    {
+        public static Shader Find(string name) => new Shader { name = name };
+        public static int PropertyToID(string name) => name.GetHashCode();
+    }
+
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, R8 = 63 }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+        public TextureWrapMode wrapMode { get; set; }
+        public FilterMode filterMode { get; set; }
+    }
+
+    public class Texture2D : Texture
+    {
+        Color[] pixels;
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
+        {
+            Reinitialize(width, height);
+        }
+        public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); return t; } }
+        public static Texture2D blackTexture => new Texture2D(4, 4);
+        public bool Reinitialize(int w, int h)
+        {
+            width = w; height = h; pixels = new Color[w * h];
+            return true;
+        }
+        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
+        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
+        public Color[] GetPixels() => (Color[])pixels.Clone();
+        public void Apply() { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
+    }
+
+    public class RenderTexture : Texture
+    {
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+        public static RenderTexture GetTemporary(int width, int height) => new RenderTexture(width, height, 0);
+        public static void ReleaseTemporary(RenderTexture t) { }
+    }
+
+    public class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
+            => new Sprite { texture = texture, rect = rect, name = texture?.name };
+    }
+
+    public class Material : Object
+    {
+        readonly Dictionary<string, object> props = new Dictionary<string, object>();
+        public readonly HashSet<string> EnabledKeywords = new HashSet<string>();
+        public Shader shader { get; set; }
+        public int renderQueue { get; set; } = 2000;
+        public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
+        public Material(Material source)
+        {
+            shader = source.shader; name = source.name; renderQueue = source.renderQueue;
+            foreach (var p in source.props) props[p.Key] = p.Value;
+            EnabledKeywords.UnionWith(source.EnabledKeywords);
+        }
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public bool HasProperty(string name) => true;
+        public bool HasProperty(int id) => true;
+        public void SetColor(string name, Color c) => props[name] = c;
+        public Color GetColor(string name) => props.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
+        public void SetFloat(string name, float f) => props[name] = f;
+        public float GetFloat(string name) => props.TryGetValue(name, out var v) && v is float f ? f : 0f;
+        public void SetInt(string name, int i) => props[name] = (float)i;
+        public void SetTexture(string name, Texture t) => props[name] = t;
+        public Texture GetTexture(string name) => props.TryGetValue(name, out var v) ? v as Texture : null;
+        public void SetVector(string name, Vector4 v) => props[name] = v;
+        public void EnableKeyword(string k) => EnabledKeywords.Add(k);
+        public void DisableKeyword(string k) => EnabledKeywords.Remove(k);
+        public bool IsKeywordEnabled(string k) => EnabledKeywords.Contains(k);
+        public void SetOverrideTag(string tag, string value) => props["tag:" + tag] = value;
+    }
+
+
+    public class Renderer : Component
+    {
+        Material[] mats = { };
+        bool instanced;
+        public bool enabled { get; set; } = true;
+        public Material sharedMaterial { get => mats.FirstOrDefault(); set => mats = new[] { value }; }
+        public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])value.Clone(); }
+        public Material material
+        {
+            get { Instance(); return mats.FirstOrDefault(); }
+            set { mats = new[] { value }; instanced = true; }
+        }
+        public Material[] materials { get { Instance(); return (Material[])mats.Clone(); } set { mats = (Material[])value.Clone(); instanced = true; } }
+        void Instance()
+        {
+            if (instanced) return;
+            instanced = true;
+            mats = mats.Select(m => m == null ? null : new Material(m)).ToArray();
+        }
+        public Bounds bounds
+        {
+            get
+            {
+                var mesh = GetComponent<MeshFilter>()?.sharedMesh;
+                var local = mesh != null ? mesh.bounds : new Bounds(Vector3.zero, Vector3.one);
+                return Physics.WorldBounds(transform, local);
+            }
+        }
+        public UnityEngine.Rendering.ShadowCastingMode shadowCastingMode { get; set; }
+        public bool receiveShadows { get; set; } = true;
+        public int sortingOrder { get; set; }
+        public bool isVisible => enabled && gameObject.activeInHierarchy;
+        public void GetPropertyBlock(MaterialPropertyBlock block) => block.CopyFrom(this.block);
+        public void SetPropertyBlock(MaterialPropertyBlock block) => this.block.CopyFrom(block);
+        readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
+    }
+
+    public class MaterialPropertyBlock
+    {
+        readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        internal void CopyFrom(MaterialPropertyBlock other) { values.Clear(); foreach (var p in other.values) values[p.Key] = p.Value; }
+        public void SetColor(string name, Color c) => values[name] = c;
+        public void SetFloat(string name, float f) => values[name] = f;
+        public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : Color.clear;
+        public void Clear() => values.Clear();
+    }
+
+    public class MeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+    }
+    public class LineRenderer : Renderer
+    {
+        public int positionCount { get; set; }
+        public float startWidth { get; set; }
+        public float endWidth { get; set; }
+        public float widthMultiplier { get; set; } = 1f;
+        public Color startColor { get; set; }
+        public Color endColor { get; set; }
+        public bool useWorldSpace { get; set; } = true;
+        readonly Dictionary<int, Vector3> points = new Dictionary<int, Vector3>();
+        public void SetPosition(int index, Vector3 p) => points[index] = p;
+        public Vector3 GetPosition(int index) => points.TryGetValue(index, out var p) ? p : Vector3.zero;
+        public void SetPositions(Vector3[] ps) { for (int i = 0; i < ps.Length; i++) points[i] = ps[i]; }
+    }
+    public class TrailRenderer : Renderer
+    {
+        public float time { get; set; }
+        public float startWidth { get; set; }
+        public float endWidth { get; set; }
+        public bool emitting { get; set; } = true;
+        public void Clear() { }
+    }
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
+    }
+
+    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightShadows { None, Hard, Soft }
+    public class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public float spotAngle { get; set; } = 30f;
+        public LightShadows shadows { get; set; }
+        public float shadowStrength { get; set; } = 1f;
+        public float bounceIntensity { get; set; } = 1f;
+        public int cullingMask { get; set; } = -1;
+        public LightRenderMode renderMode { get; set; }
+    }
+    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
+
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public class Camera : Behaviour
+    {
+        public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.CompareTag("MainCamera"))
+            ?? Object.FindFirstObjectByType<Camera>();
+        public static Camera current => main;
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public Color backgroundColor { get; set; }
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public int cullingMask { get; set; } = -1;
+        public int pixelWidth => Screen.width;
+        public int pixelHeight => Screen.height;
+        public Vector3 WorldToScreenPoint(Vector3 p)
+        {
+            var local = transform.InverseTransformPoint(p);
+            if (Mathf.Abs(local.z) < 1e-5f) local.z = 1e-5f;
+            float f = Screen.height * 0.5f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            return new Vector3(Screen.width * 0.5f + local.x / local.z * f, Screen.height * 0.5f + local.y / local.z * f, local.z);
+        }
+        public Vector3 WorldToViewportPoint(Vector3 p)
+        {
+            var s = WorldToScreenPoint(p);
+            return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z);
+        }
+    }
+
+    public static class RenderSettings
+    {
+        public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f);
+        public static Color ambientSkyColor { get; set; } = new Color(0.5f, 0.6f, 0.7f);
+        public static Color ambientEquatorColor { get; set; } = new Color(0.4f, 0.4f, 0.4f);
+        public static Color ambientGroundColor { get; set; } = new Color(0.2f, 0.2f, 0.2f);
+        public static float ambientIntensity { get; set; } = 1f;
+        public static float reflectionIntensity { get; set; } = 1f;
+        public static bool fog { get; set; }
+        public static Color fogColor { get; set; }
+        public static float fogDensity { get; set; }
+        public static Material skybox { get; set; }
+        public static Light sun { get; set; }
+    }
+
+    public static class Graphics
+    {
+        public static void Blit(Texture source, RenderTexture dest) { }
+        public static void Blit(Texture source, RenderTexture dest, Material mat) { }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+}
