@@ -19,7 +19,8 @@ namespace UnityEngine
         int id = ++nextId;
         internal bool destroyed;
         internal void Renew() { id = ++nextId; destroyed = false; }
-        public string name { get; set; } = "";
+        string nameValue = "";
+        public virtual string name { get => nameValue; set => nameValue = value; }
         public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => id;
@@ -79,7 +80,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         bool activeSelfValue = true;
-        public Transform transform { get; }
+        public Transform transform { get; private set; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public Scene scene { get; internal set; }
@@ -129,6 +130,15 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             if (typeof(Transform).IsAssignableFrom(type)) return null;
+            // UI components live on a RectTransform, as Unity's RequireComponent makes it.
+            if (!(transform is RectTransform) && (typeof(Canvas).IsAssignableFrom(type) || typeof(UI.UIBehaviour).IsAssignableFrom(type)))
+            {
+                var rect = new RectTransform();
+                rect.Attach(this);
+                transform.ReplaceWith(rect);
+                components[components.IndexOf(transform)] = rect;
+                transform = rect;
+            }
             var c = (Component)Activator.CreateInstance(type, true);
             c.Attach(this);
             components.Add(c);
@@ -144,6 +154,10 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
             => transform.SelfAndDescendants().Where(t => includeInactive || t.gameObject.activeInHierarchy)
                 .SelectMany(t => t.gameObject.GetComponents<T>()).ToArray();
+        public Component GetComponentInChildren(Type type, bool includeInactive = false) => GetComponentsInChildren(type, includeInactive).FirstOrDefault();
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
+            => transform.SelfAndDescendants().Where(t => includeInactive || t.gameObject.activeInHierarchy)
+                .SelectMany(t => t.gameObject.components.Where(c => !c.destroyed && type.IsInstanceOfType(c))).ToArray();
         public T GetComponentInParent<T>(bool includeInactive = false)
         {
             for (var t = transform; t != null; t = t.parent)
@@ -176,9 +190,10 @@ namespace UnityEngine
         {
             if (destroyed) return;
             foreach (Transform child in transform.Children.ToList()) child.gameObject.DestroyNow();
-            foreach (var c in components.ToList()) c.DestroyNow();
-            transform.SetParent(null);
             destroyed = true;
+            foreach (var c in components.ToList()) if (!(c is Transform)) c.DestroyNow();
+            transform.SetParent(null);
+            transform.destroyed = true;
             Engine.Unregister(this);
         }
     }
@@ -186,7 +201,8 @@ namespace UnityEngine
     public class Component : Object
     {
         GameObject owner;
-        internal void Attach(GameObject go) { owner = go; name = go.name; }
+        internal void Attach(GameObject go) { owner = go; }
+        public override string name { get => owner?.name ?? ""; set { if (owner != null) owner.name = value; } }
         public GameObject gameObject => owner;
         public Transform transform => owner?.transform;
         public string tag { get => owner.tag; set => owner.tag = value; }
@@ -198,6 +214,8 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => owner.GetComponentInParent<T>(includeInactive);
+        public Component GetComponentInChildren(Type type, bool includeInactive = false) => owner.GetComponentInChildren(type, includeInactive);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => owner.GetComponentsInChildren(type, includeInactive);
 
         internal override void DestroyNow()
         {
@@ -260,6 +278,16 @@ namespace UnityEngine
         }
 
         public Transform parent { get => parentValue; set => SetParent(value); }
+        internal void ReplaceWith(Transform other)
+        {
+            CopyTo(other);
+            other.parentValue = parentValue;
+            if (parentValue != null) parentValue.children[parentValue.children.IndexOf(this)] = other;
+            foreach (var c in children) { c.parentValue = other; other.children.Add(c); }
+            children.Clear();
+            parentValue = null;
+            destroyed = true;
+        }
         public Transform root => parentValue == null ? this : parentValue.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];

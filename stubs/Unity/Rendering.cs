@@ -45,6 +45,11 @@ namespace UnityEngine
         public void RecalculateTangents() { }
         public void MarkDynamic() { }
         public void UploadMeshData(bool markNoLongerReadable) { }
+        public UnityEngine.Rendering.VertexAttributeFormat GetVertexAttributeFormat(UnityEngine.Rendering.VertexAttribute attr) => UnityEngine.Rendering.VertexAttributeFormat.Float32;
+        public int GetVertexAttributeStream(UnityEngine.Rendering.VertexAttribute attr) => 0;
+        public int GetVertexAttributeOffset(UnityEngine.Rendering.VertexAttribute attr) => 0;
+        public int GetVertexBufferStride(int stream) => 12;
+        public GraphicsBuffer GetVertexBuffer(int stream) => new GraphicsBuffer(verts.SelectMany(v => new[] { v.x, v.y, v.z }).ToArray());
 
         /// <summary>The unit primitives CreatePrimitive gives (bounds only).</summary>
         internal static Mesh Primitive(PrimitiveType type)
@@ -62,6 +67,18 @@ namespace UnityEngine
     {
         public static Shader Find(string name) => new Shader { name = name };
         public static int PropertyToID(string name) => name.GetHashCode();
+        public int GetPropertyCount() => 0;
+        public string GetPropertyName(int index) => "";
+        public UnityEngine.Rendering.ShaderPropertyType GetPropertyType(int index) => UnityEngine.Rendering.ShaderPropertyType.Float;
+    }
+
+    /// <summary>A GPU buffer's contents, kept in memory.</summary>
+    public sealed class GraphicsBuffer : IDisposable
+    {
+        readonly float[] data;
+        internal GraphicsBuffer(float[] data) { this.data = data; }
+        public void GetData(Array into) => Array.Copy(data, into, Math.Min(data.Length, into.Length));
+        public void Dispose() { }
     }
 
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
@@ -94,24 +111,39 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
         public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
+        public void SetPixels32(Color32[] colors) => pixels = colors.Select(c => (Color)c).ToArray();
+        public void ReadPixels(Rect source, int destX, int destY) { }
         public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
     }
 
+    public enum RenderTextureFormat { ARGB32, Default }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+
     public class RenderTexture : Texture
     {
+        public static RenderTexture active { get; set; }
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
         public static RenderTexture GetTemporary(int width, int height) => new RenderTexture(width, height, 0);
+        public static RenderTexture GetTemporary(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) => new RenderTexture(width, height, depth);
         public static void ReleaseTemporary(RenderTexture t) { }
     }
+
+    public enum SpriteMeshType { FullRect, Tight }
 
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
+        public Rect textureRect => rect;
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; }
+        public Vector4 border { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
-            => new Sprite { texture = texture, rect = rect, name = texture?.name };
+            => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
+            => new Sprite { texture = texture, rect = rect, name = texture?.name, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border };
     }
 
     public class Material : Object
@@ -139,6 +171,10 @@ namespace UnityEngine
         public void SetTexture(string name, Texture t) => props[name] = t;
         public Texture GetTexture(string name) => props.TryGetValue(name, out var v) ? v as Texture : null;
         public void SetVector(string name, Vector4 v) => props[name] = v;
+        public Vector4 GetVector(string name) => props.TryGetValue(name, out var v) && v is Vector4 x ? x : Vector4.zero;
+        public void SetTextureOffset(string name, Vector2 offset) => props[name + "_ST_offset"] = offset;
+        public void SetTextureScale(string name, Vector2 scale) => props[name + "_ST_scale"] = scale;
+        public string[] shaderKeywords { get => EnabledKeywords.ToArray(); set { EnabledKeywords.Clear(); EnabledKeywords.UnionWith(value); } }
         public void EnableKeyword(string k) => EnabledKeywords.Add(k);
         public void DisableKeyword(string k) => EnabledKeywords.Remove(k);
         public bool IsKeywordEnabled(string k) => EnabledKeywords.Contains(k);
@@ -151,6 +187,7 @@ namespace UnityEngine
         Material[] mats = { };
         bool instanced;
         public bool enabled { get; set; } = true;
+        public bool forceRenderingOff { get; set; }
         public Material sharedMaterial { get => mats.FirstOrDefault(); set => mats = new[] { value }; }
         public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])value.Clone(); }
         public Material material
@@ -180,6 +217,11 @@ namespace UnityEngine
         public bool isVisible => enabled && gameObject.activeInHierarchy;
         public void GetPropertyBlock(MaterialPropertyBlock block) => block.CopyFrom(this.block);
         public void SetPropertyBlock(MaterialPropertyBlock block) => this.block.CopyFrom(block);
+        public void GetPropertyBlock(MaterialPropertyBlock block, int materialIndex) => block.CopyFrom(GetBlock(materialIndex));
+        public void SetPropertyBlock(MaterialPropertyBlock block, int materialIndex) => GetBlock(materialIndex).CopyFrom(block);
+        public bool HasPropertyBlock() => !this.block.isEmpty || blocks.Values.Any(b => !b.isEmpty);
+        readonly Dictionary<int, MaterialPropertyBlock> blocks = new Dictionary<int, MaterialPropertyBlock>();
+        MaterialPropertyBlock GetBlock(int i) { if (!blocks.TryGetValue(i, out var b)) blocks[i] = b = new MaterialPropertyBlock(); return b; }
         readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
     }
 
@@ -190,6 +232,7 @@ namespace UnityEngine
         public void SetColor(string name, Color c) => values[name] = c;
         public void SetFloat(string name, float f) => values[name] = f;
         public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : Color.clear;
+        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
     }
 
@@ -296,4 +339,8 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
+    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0 }
+    public enum VertexAttributeFormat { Float32, Float16, UNorm8, SNorm8 }
 }

@@ -205,6 +205,7 @@ namespace UnityEngine.UI
 
     public abstract class UIBehaviour : MonoBehaviour
     {
+        public virtual bool IsActive() => isActiveAndEnabled;
     }
 
     public class Graphic : UIBehaviour
@@ -253,6 +254,7 @@ namespace UnityEngine.UI
         public float fillAmount { get; set; } = 1f;
         public int fillOrigin { get; set; }
         public bool fillClockwise { get; set; } = true;
+        public float pixelsPerUnitMultiplier { get; set; } = 1f;
     }
 
     public class RawImage : MaskableGraphic
@@ -505,6 +507,7 @@ namespace TMPro
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
         public TMP_FontAsset font { get; set; }
+        public UnityEngine.Material fontSharedMaterial { get; set; }
         public float characterSpacing { get; set; }
         public float lineSpacing { get; set; }
         public UnityEngine.Color32 faceColor { get; set; }
@@ -515,6 +518,22 @@ namespace TMPro
         public float preferredHeight => fontSize * 1.2f * (text.Count(ch => ch == '\n') + 1);
         public void SetText(string t) => text = t;
         public void ForceMeshUpdate() { }
+    }
+
+    public class TMP_Dropdown : UnityEngine.UI.Selectable
+    {
+        public class OptionData { public string text { get; set; } public OptionData(string text) { this.text = text; } }
+        public class DropdownEvent : UnityEngine.Events.UnityEvent<int> { }
+        int v;
+        // a fresh list on ClearOptions, so a copied dropdown doesn't clear its original's options
+        public List<OptionData> options { get; set; } = new List<OptionData>();
+        public TMP_Text captionText { get; set; }
+        public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
+        public int value { get => v; set { if (v == value) return; v = value; RefreshShownValue(); onValueChanged.Invoke(value); } }
+        public void SetValueWithoutNotify(int value) { v = value; RefreshShownValue(); }
+        public void ClearOptions() { options = new List<OptionData>(); RefreshShownValue(); }
+        public void AddOptions(List<string> texts) { foreach (var t in texts) options.Add(new OptionData(t)); RefreshShownValue(); }
+        public void RefreshShownValue() { if (captionText != null) captionText.text = v >= 0 && v < options.Count ? options[v].text : ""; }
     }
 
     public class TextMeshProUGUI : TMP_Text { }
