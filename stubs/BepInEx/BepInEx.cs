@@ -176,6 +176,7 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
+        public ICollection<ConfigEntryBase> Values => entries.Values;
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
