@@ -61,6 +61,14 @@ namespace ChaosMod.Tests
             return condition();
         }
 
+        /// <summary>Starts an event the way the scheduler does (RandomEvents.StartEvent).</summary>
+        public static RandomEvent StartEvent(string id)
+        {
+            var e = RandomEvents.Find(id);
+            HarmonyLib.AccessTools.Method(typeof(RandomEvents), "StartEvent").Invoke(Plugins.GetComponent<RandomEvents>(), new object[] { e });
+            return e;
+        }
+
         public static bool Logged(string text) => Debug.Lines.Any(l => l != null && l.Contains(text));
     }
 }
