@@ -78,7 +78,8 @@ namespace SuperBattleGolfChaosMod
                 visibleSince = -1f;
                 return;
             }
-            if (me.IsSmokeBombInvisibilityActive) { visibleSince = -1f; return; }
+            // Hide and Seek leaves its cloak on the hunter to us when it ends, so it counts as ours.
+            if (me.IsSmokeBombInvisibilityActive) { if (HideAndSeekEvent.On) cloakedByUs = true; visibleSince = -1f; return; }
 
             if (visibleSince < 0f) visibleSince = cloakedByUs ? Time.time : -RecloakDelay;
             bool busy = false;

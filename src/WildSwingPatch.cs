@@ -17,6 +17,7 @@ namespace SuperBattleGolfChaosMod
 
             try { SeeingDouble.OnSwing(__instance); } catch { }
             try { RemoteControl.OnSwing(__instance); } catch { }
+            try { HotPotato.TryThrow(__instance); } catch { }
         }
     }
 }

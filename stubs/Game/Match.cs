@@ -1,7 +1,8 @@
 // Stand-in for the host's part of a match: builds what the game's course scene and network
 // session would hold (a terrain with a green, the hole with its cup, triggers and backup
-// colliders, the managers, the camera, players with their balls, and a lobby), so the mod runs
-// as it would in a hosted match. Used by the example and the tests.
+// colliders, the managers, the item data and an item spawner, a sun, the rocket and landmine
+// prefabs, the camera, players with their balls, and a lobby), so the mod runs as it would in a
+// hosted match. Used by the example and the tests.
 using System.Collections.Generic;
 using System.Linq;
 using Epic.OnlineServices;
@@ -22,6 +23,9 @@ public static class Match
     public static PlayerInfo Local { get; private set; }
     public static PlayerInfo Other { get; private set; }
     public static BEosLobby Lobby { get; private set; }
+    static int lobbies;
+    /// <summary>The pause menu with its match setup menu, as the course scene holds it.</summary>
+    public static PauseMenu Menu { get; private set; }
     public static readonly List<GameObject> Objects = new List<GameObject>();
     /// <summary>A game input action that is on while playing (the menu pauses it).</summary>
     public static readonly InputAction Move = new InputAction("Move");
@@ -34,7 +38,7 @@ public static class Match
         SceneManager.SetActiveSceneName(Scene);
         NetworkServer.active = true;
         NetworkClient.active = true;
-        Lobby = new BEosLobby("lobby-" + Random.Range(1000, 9999), HostUser, "Host");
+        Lobby = new BEosLobby("lobby-" + ++lobbies, HostUser, "Host");
         Lobby.Join(GuestUser, "Guest");
         BEosLobby.CurrentUserId = HostUser;
         BEosLobbyManager.CurrentLobby = Lobby;
@@ -52,12 +56,24 @@ public static class Match
         managers.AddComponent<WindManager>();
         managers.AddComponent<CameraModuleController>();
         managers.AddComponent<GameplayCameraManager>();
+        managers.AddComponent<ThunderstormManager>();
+        Add(new GameObject("Sun")).AddComponent<Light>().type = LightType.Directional;
+        // The rocket and landmine prefabs, kept out of the scene as assets are.
+        GameManager.ItemSettings.RocketPrefab = Asset("Rocket").AddComponent<Rocket>();
+        var mine = Asset("Landmine");
+        mine.AddComponent<Landmine>();
+        GameManager.AllItems.Prefabs[ItemType.Landmine] = mine.AddComponent<PhysicalItem>();
         var post = managers.AddComponent<PostProcessingManager>();
         post.baseVolume = Add(new GameObject("Base Volume")).AddComponent<Volume>();
+        // Every item's data (2 uses each), and the level's item spawner, its pool empty until a caller fills it.
+        foreach (ItemType item in System.Enum.GetValues(typeof(ItemType)))
+            if (item != ItemType.None) GameManager.AllItems.Items[item] = new ItemData { MaxUses = 2 };
+        Add(new GameObject("Item Spawner")).AddComponent<ItemSpawner>();
 
         Local = AddPlayer("Host", HostGuid, new Vector3(-2f, Ground(-2f, -20f), -20f), true);
         Other = AddPlayer("Guest", GuestGuid, new Vector3(2f, Ground(2f, -20f), -20f), false);
         Hole = BuildHole(new Vector3(0f, Ground(0f, 20f), 20f));
+        Menu = Add(PauseMenu.Build().gameObject).GetComponent<PauseMenu>();
     }
 
     /// <summary>Tears the match down: back to the menu, offline, no lobby.</summary>
@@ -74,6 +90,7 @@ public static class Match
     }
 
     static GameObject Add(GameObject go) { Objects.Add(go); return go; }
+    static GameObject Asset(string name) { var go = new GameObject(name); Engine.Unregister(go); return go; }
 
     /// <summary>The ground height at x, z.</summary>
     public static float Ground(float x, float z) => Terrain.SampleHeight(new Vector3(x, 0f, z)) + Terrain.GetPosition().y;
@@ -125,6 +142,7 @@ public static class Match
         var golfer = go.AddComponent<PlayerGolfer>();
         go.AddComponent<PlayerInventory>();
         go.AddComponent<LevelBoundsTracker>();
+        go.AddComponent<Animator>();
         go.SetActive(true);
 
         var ball = Add(new GameObject(name + " Ball"));
@@ -132,7 +150,12 @@ public static class Match
         ball.AddComponent<Rigidbody>();
         ball.AddComponent<SphereCollider>().radius = 0.05f;
         ball.AddComponent<Entity>();
+        ball.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Ball" };
+        ball.AddComponent<MeshRenderer>();
         var golfBall = ball.AddComponent<GolfBall>();
+        var icon = new GameObject("Icon");
+        icon.transform.SetParent(ball.transform, false);
+        golfBall.worldspaceIcon = icon.AddComponent<WorldspaceIconUi>();
         ball.AddComponent<Hittable>();
         golfBall.Networkowner = golfer;
         golfer.NetworkownBall = golfBall;

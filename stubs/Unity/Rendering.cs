@@ -269,6 +269,11 @@ namespace UnityEngine
         public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
+    public class Animator : Behaviour
+    {
+        public float speed { get; set; } = 1f;
+    }
+
     public enum LightType { Spot, Directional, Point, Area }
     public enum LightShadows { None, Hard, Soft }
     public class Light : Behaviour

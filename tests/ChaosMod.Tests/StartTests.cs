@@ -38,9 +38,9 @@ namespace ChaosMod.Tests
 
             // Never again over an existing cfg.
             var plugin = World.Plugin<HoleSizeMod.Plugin>();
-            File.WriteAllText(Path.Combine(Paths.ConfigPath, "com.yourname.holesizemod.cfg"), "[General]\nHoleScale = 2\n");
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, "com.yourname.holesizemod.cfg"), "[General]\nHoleScale = 11.125\n");
             AccessTools.Method(typeof(HoleSizeMod.Plugin), "CarryOverOldSettings").Invoke(plugin, null);
-            Assert.DoesNotContain("HoleScale = 2", File.ReadAllText(plugin.Config.ConfigFilePath));
+            Assert.DoesNotContain("11.125", File.ReadAllText(plugin.Config.ConfigFilePath));
         }
     }
 }
