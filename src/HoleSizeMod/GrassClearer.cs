@@ -76,7 +76,7 @@ namespace HoleSizeMod
         /// </summary>
         private static bool Clear(Vector3 c, float radius, Removed rec)
         {
-            Terrain terrain = TerrainHoleMaskGrower.TerrainAt(c);
+            Terrain terrain = TerrainCollarRepainter.FindTerrainAt(c);
             TerrainGrassRenderer grassRenderer = terrain != null ? terrain.GetComponent<TerrainGrassRenderer>() : null;
             if (grassRenderer == null)
                 return true;

@@ -20,7 +20,7 @@ namespace HoleSizeMod
         public static float[] Measure(Vector3 holePos, out int greenLayer)
         {
             greenLayer = -1;
-            Terrain terrain = TerrainHoleMaskGrower.TerrainAt(holePos);
+            Terrain terrain = TerrainCollarRepainter.FindTerrainAt(holePos);
             if (terrain == null)
                 return null;
 

@@ -301,7 +301,7 @@ namespace HoleSizeMod
         /// Returns the first active terrain whose XZ footprint contains the point. Edges count as
         /// inside and height is ignored, so on a shared edge the earlier terrain wins.
         /// </summary>
-        private static Terrain FindTerrainAt(Vector3 worldPos)
+        internal static Terrain FindTerrainAt(Vector3 worldPos)
         {
             var terrains = Terrain.activeTerrains;
             for (int i = 0; i < terrains.Length; i++)

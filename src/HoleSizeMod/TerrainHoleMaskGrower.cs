@@ -14,7 +14,7 @@ namespace HoleSizeMod
         /// off every terrain, where there is no mask to allow for.</summary>
         public static float GetHolePixelWorldSize(Vector3 worldPos)
         {
-            Terrain terrain = TerrainAt(worldPos);
+            Terrain terrain = TerrainCollarRepainter.FindTerrainAt(worldPos);
             if (terrain == null)
                 return 0f;
 
@@ -43,7 +43,7 @@ namespace HoleSizeMod
         /// terrain collider is asked, so the cup standing there doesn't count.</summary>
         public static bool TerrainStillSolidAt(Vector3 p)
         {
-            Terrain terrain = TerrainAt(p);
+            Terrain terrain = TerrainCollarRepainter.FindTerrainAt(p);
             if (terrain == null)
                 return false;
 
@@ -63,7 +63,7 @@ namespace HoleSizeMod
         /// mask.</summary>
         public static void RefreshCollidersAround(Vector3 p)
         {
-            Terrain terrain = TerrainAt(p);
+            Terrain terrain = TerrainCollarRepainter.FindTerrainAt(p);
             if (terrain == null)
                 return;
 
@@ -84,7 +84,7 @@ namespace HoleSizeMod
         /// </summary>
         private static void SetCircle(Vector3 c, float fromRadius, float toRadius, bool solid)
         {
-            Terrain terrain = TerrainAt(c);
+            Terrain terrain = TerrainCollarRepainter.FindTerrainAt(c);
             if (terrain == null)
             {
                 Debug.LogWarning("[HoleSizeMod] Could not find a terrain for the hole mask at " + c);
@@ -124,27 +124,6 @@ namespace HoleSizeMod
 
             data.SetHoles(minX, minZ, holes);
             Debug.Log("[HoleSizeMod] Hole mask " + (solid ? "filled" : "cut") + " at " + c + " from " + fromRadius.ToString("0.00") + " to " + toRadius.ToString("0.00") + " m: " + changed + " texels changed");
-        }
-
-        /// <summary>
-        /// Returns the first active terrain whose XZ footprint contains the point, edges
-        /// included, or null.
-        /// </summary>
-        internal static Terrain TerrainAt(Vector3 worldPos)
-        {
-            Terrain[] terrains = Terrain.activeTerrains;
-            for (int i = 0; i < terrains.Length; i++)
-            {
-                Terrain t = terrains[i];
-                Vector3 origin = t.transform.position;
-                Vector3 size = t.terrainData.size;
-                if (worldPos.x >= origin.x && worldPos.x <= origin.x + size.x &&
-                    worldPos.z >= origin.z && worldPos.z <= origin.z + size.z)
-                {
-                    return t;
-                }
-            }
-            return null;
         }
     }
 }
