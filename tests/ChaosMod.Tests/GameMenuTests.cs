@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using BepInEx.Bootstrap;
 using Mirror;
 using SuperBattleGolfChaosMod;
 using SuperBattleGolfChaosMod.UI.MatchSetup;

@@ -17,6 +17,7 @@ namespace ChaosMod.Tests
     {
         public const string OldHoleScale = "7.5";
         public static string ConfigDir { get; private set; }
+        static int Seed = 1;
         public static GameObject Plugins { get; private set; }
         /// <summary>The log of the plugins' start, and the hole scale they started with.</summary>
         public static string StartLog { get; private set; }
@@ -44,6 +45,7 @@ namespace ChaosMod.Tests
             foreach (var plugin in Chainloader.Plugins)
                 foreach (var entry in plugin.Config.Values.ToList()) entry.BoxedValue = entry.DefaultValue;
             Debug.Lines.Clear();
+            UnityEngine.Random.InitState(Seed++);
             Match.Host();
             Engine.Step();
         }
