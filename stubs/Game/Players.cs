@@ -39,7 +39,6 @@ public struct InventorySlot
 public struct GolfCartSeat
 {
     public GameObject golfCart;
-    public int seatIndex;
     public bool IsValid() => golfCart != null;
 }
 

@@ -24,7 +24,6 @@ namespace FMOD
         public float Pitch = 1f;
         public readonly List<DSP> Dsps = new List<DSP>();
         public RESULT setPitch(float pitch) { Pitch = pitch; return RESULT.OK; }
-        public RESULT getPitch(out float pitch) { pitch = Pitch; return RESULT.OK; }
         public RESULT addDSP(CHANNELCONTROL_DSP_INDEX index, DSP dsp) { Dsps.Insert(0, dsp); return RESULT.OK; }
         public RESULT removeDSP(DSP dsp) { Dsps.Remove(dsp); return RESULT.OK; }
     }
@@ -42,7 +41,6 @@ namespace FMODUnity
     public struct EventReference
     {
         public string Path;
-        public bool IsNull => string.IsNullOrEmpty(Path);
     }
 
     public static class RuntimeManager

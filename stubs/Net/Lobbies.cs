@@ -59,14 +59,12 @@ namespace Steamworks.Data
 
         public Friend Owner => new Friend(S.Owner);
         public IEnumerable<Friend> Members => S.Members.Select(m => new Friend(m)).ToList();
-        public int MemberCount => S.Members.Count;
         public string GetData(string key) => S.Data.TryGetValue(key, out var v) ? v : "";
         public bool SetData(string key, string value)
         {
             if (S.Owner != SteamClient.SteamId.Value) return false;
             S.Data[key] = value; return true;
         }
-        public bool DeleteData(string key) => S.Data.Remove(key);
         public void SetMemberData(string key, string value) => S.MemberData[(SteamClient.SteamId.Value, key)] = value;
         public string GetMemberData(Friend member, string key) => S.MemberData.TryGetValue((member.Id.Value, key), out var v) ? v : "";
     }

@@ -17,7 +17,6 @@ namespace Mirror
     public static class NetworkClient
     {
         public static bool active { get; set; }
-        public static bool isConnected => active;
     }
 
     public static class NetworkTime
@@ -27,7 +26,6 @@ namespace Mirror
 
     public class NetworkConnection
     {
-        public int connectionId { get; set; }
         public NetworkIdentity identity { get; set; }
     }
     public class NetworkConnectionToClient : NetworkConnection { }
@@ -51,7 +49,6 @@ namespace Mirror
         public bool isServer => NetworkServer.active;
         public bool isClient => NetworkClient.active;
         public bool isOwned { get => isLocalPlayer; }
-        public bool authority => isLocalPlayer;
         public NetworkIdentity netIdentity => GetComponent<NetworkIdentity>();
         public uint netId => netIdentity != null ? netIdentity.netId : 0u;
         public NetworkConnectionToClient connectionToClient => netIdentity?.connectionToClient;

@@ -21,7 +21,6 @@ namespace UnityEngine
                 return new Vector2(Mathf.Cos(a) * r, Mathf.Sin(a) * r);
             }
         }
-        public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
         public static Vector3 onUnitSphere
         {
             get
@@ -47,7 +46,6 @@ namespace UnityEngine
         public static void LogWarning(object message) => Record("[Warning] " + message);
         public static void LogError(object message) => Record("[Error] " + message);
         public static void LogException(Exception e) => Record("[Exception] " + e);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0f) { }
     }
 
     public static class Application
@@ -55,9 +53,6 @@ namespace UnityEngine
         /// <summary>The URLs the mod asked to open.</summary>
         public static readonly List<string> OpenedUrls = new List<string>();
         public static void OpenURL(string url) => OpenedUrls.Add(url);
-        public static bool isFocused => true;
-        public static bool isPlaying => true;
-        public static int targetFrameRate { get; set; } = -1;
         public static string version => "1.0";
     }
 
@@ -113,7 +108,6 @@ namespace UnityEngine.SceneManagement
     {
         public string name { get; internal set; }
         public bool IsValid() => name != null;
-        public bool isLoaded => name != null;
     }
 
     public static class SceneManager

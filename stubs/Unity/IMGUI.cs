@@ -17,10 +17,7 @@ namespace UnityEngine
         public GUIStyleState normal { get; set; } = new GUIStyleState();
         public GUIStyleState onNormal { get; set; } = new GUIStyleState();
         public GUIStyleState hover { get; set; } = new GUIStyleState();
-        public GUIStyleState onHover { get; set; } = new GUIStyleState();
         public GUIStyleState active { get; set; } = new GUIStyleState();
-        public GUIStyleState onActive { get; set; } = new GUIStyleState();
-        public GUIStyleState focused { get; set; } = new GUIStyleState();
         public RectOffset padding { get; set; } = new RectOffset();
         public RectOffset margin { get; set; } = new RectOffset();
         public RectOffset border { get; set; } = new RectOffset();
@@ -44,12 +41,6 @@ namespace UnityEngine
             active = new GUIStyleState { background = other.active.background, textColor = other.active.textColor };
             onNormal = new GUIStyleState { background = other.onNormal.background, textColor = other.onNormal.textColor };
         }
-        public Vector2 CalcSize(GUIContent content) => new Vector2((content?.text?.Length ?? 0) * Mathf.Max(fontSize, 12) * 0.55f, Mathf.Max(fontSize, 12) * 1.4f);
-        public float CalcHeight(GUIContent content, float width)
-        {
-            var s = CalcSize(content);
-            return wordWrap && width > 0f ? s.y * Mathf.Max(1, Mathf.CeilToInt(s.x / width)) : s.y;
-        }
         public static GUIStyle none => new GUIStyle();
     }
 
@@ -60,9 +51,6 @@ namespace UnityEngine
         public GUIStyle button { get; set; } = new GUIStyle();
         public GUIStyle box { get; set; } = new GUIStyle();
         public GUIStyle toggle { get; set; } = new GUIStyle();
-        public GUIStyle textField { get; set; } = new GUIStyle();
-        public GUIStyle horizontalSlider { get; set; } = new GUIStyle();
-        public GUIStyle horizontalSliderThumb { get; set; } = new GUIStyle();
     }
 
     public class GUIContent
@@ -99,13 +87,11 @@ namespace UnityEngine
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static int depth { get; set; }
 
         /// <summary>Clicks, in the next OnGUI pass, the first enabled button with this label that
         /// comes after a label containing <paramref name="after"/> (or the first one at all).</summary>
         public static void Click(string label, string after = null) { pendingClick = (label, after); clickDone = false; }
-        public static bool Clicked => clickDone;
         /// <summary>Sets the first slider drawn after a label containing <paramref name="after"/>.</summary>
         public static void Slide(string after, float value) { pendingSlide = (after, value); slideDone = false; }
 
@@ -146,11 +132,8 @@ namespace UnityEngine
         public static void Label(Rect r, string text, GUIStyle style) => Record("Label", text);
         public static void Box(Rect r, string text) => Record("Box", text);
         public static void Box(Rect r, string text, GUIStyle style) => Record("Box", text);
-        public static void DrawTexture(Rect r, Texture t) { }
         public static void DragWindow() { }
         public static void DragWindow(Rect r) { }
-        public static void FocusWindow(int id) { }
-        public static void BringWindowToFront(int id) { }
     }
 
     public static class GUILayout
@@ -180,9 +163,6 @@ namespace UnityEngine
         public static void EndHorizontal() { }
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
-        public static Vector2 BeginScrollView(Vector2 pos, params GUILayoutOption[] options) => pos;
-        public static void EndScrollView() { }
 
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, GUIContent content, GUIStyle style, params GUILayoutOption[] options)
         {
@@ -205,9 +185,4 @@ namespace UnityEngine
         public void Use() { }
     }
 
-    public static class GUIUtility
-    {
-        public static int hotControl { get; set; }
-        public static int keyboardControl { get; set; }
-    }
 }

@@ -29,8 +29,6 @@ namespace UnityEngine.InputSystem
         readonly Dictionary<Key, KeyControl> keys = new Dictionary<Key, KeyControl>();
         public KeyControl this[Key key] { get { if (!keys.TryGetValue(key, out var k)) keys[key] = k = new KeyControl(); return k; } }
         public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl spaceKey => this[Key.Space];
         /// <summary>Presses the key for the next frame.</summary>
         public void Press(Key key) => this[key].Press();
         internal void EndFrame() { foreach (var k in keys.Values) k.EndFrame(); }
@@ -42,7 +40,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl leftButton { get; } = new ButtonControl();
         public ButtonControl rightButton { get; } = new ButtonControl();
         public Vector2Control position { get; } = new Vector2Control();
-        public Vector2Control delta { get; } = new Vector2Control();
         /// <summary>Moves the pointer and presses the left button for the next frame.</summary>
         public void Click(Vector2 at) { position.Value = at; leftButton.Press(); }
         internal void EndFrame() { leftButton.EndFrame(); rightButton.EndFrame(); }

@@ -8,9 +8,6 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    [Flags] public enum RigidbodyConstraints { None = 0, FreezeRotation = 112, FreezeAll = 126 }
 
     public struct Ray
     {
@@ -32,13 +29,7 @@ namespace UnityEngine
 
     public class PhysicsMaterial : Object
     {
-        public float bounciness { get; set; }
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public PhysicsMaterialCombine bounceCombine { get; set; }
-        public PhysicsMaterialCombine frictionCombine { get; set; }
     }
-    public enum PhysicsMaterialCombine { Average, Minimum, Multiply, Maximum }
 
     public class Collider : Component
     {
@@ -124,25 +115,14 @@ namespace UnityEngine
         public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public float mass { get; set; } = 1f;
         public float linearDamping { get; set; }
-        public float angularDamping { get; set; } = 0.05f;
         public float drag { get => linearDamping; set => linearDamping = value; }
-        public float maxAngularVelocity { get; set; } = 7f;
-        public bool detectCollisions { get; set; } = true;
-        public RigidbodyConstraints constraints { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
         public Vector3 centerOfMass { get; set; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public bool IsSleeping() => false;
         public void WakeUp() { }
-        public void Sleep() { linearVelocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion r) => rotation = r;
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode)
         {
@@ -154,10 +134,6 @@ namespace UnityEngine
                 case ForceMode.Impulse: linearVelocity += force / mass; break;
                 default: linearVelocity += force; break;
             }
-        }
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            if (!isKinematic) angularVelocity += mode == ForceMode.VelocityChange ? torque : torque / mass;
         }
     }
 
@@ -174,7 +150,6 @@ namespace UnityEngine
         public Transform transform => collider?.transform;
         public Rigidbody rigidbody => collider?.attachedRigidbody;
         public Vector3 relativeVelocity { get; set; }
-        public Vector3 impulse { get; set; }
         public ContactPoint[] contacts { get; set; } = Array.Empty<ContactPoint>();
         public int contactCount => contacts.Length;
         public ContactPoint GetContact(int i) => contacts[i];
@@ -245,8 +220,6 @@ namespace UnityEngine
             => Raycast(start, end - start, (end - start).magnitude, layerMask, q);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, q);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Raycast(origin, direction, out hitInfo, maxDistance, layerMask, q);
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => All(layerMask, q).Where(c => c.OverlapsSphere(position, radius)).ToArray();

@@ -18,11 +18,8 @@ namespace UnityEngine
         public int vertexCount => verts.Length;
         public bool isReadable => true;
         public Mesh() { name = "Mesh"; }
-        public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
         public void SetTriangles(int[] t, int submesh) => triangles = t;
-        public void SetNormals(List<Vector3> n) => normals = n.ToArray();
-        public void SetUVs(int channel, List<Vector2> u) => uv = u.ToArray();
         public void Clear() { verts = Array.Empty<Vector3>(); triangles = Array.Empty<int>(); normals = Array.Empty<Vector3>(); uv = Array.Empty<Vector2>(); }
         public void RecalculateBounds()
         {
@@ -42,9 +39,7 @@ namespace UnityEngine
             }
             normals = n.Select(v => v.normalized).ToArray();
         }
-        public void RecalculateTangents() { }
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
         public UnityEngine.Rendering.VertexAttributeFormat GetVertexAttributeFormat(UnityEngine.Rendering.VertexAttribute attr) => UnityEngine.Rendering.VertexAttributeFormat.Float32;
         public int GetVertexAttributeStream(UnityEngine.Rendering.VertexAttribute attr) => 0;
         public int GetVertexAttributeOffset(UnityEngine.Rendering.VertexAttribute attr) => 0;
@@ -66,7 +61,6 @@ namespace UnityEngine
     public class Shader : Object
     {
         public static Shader Find(string name) => new Shader { name = name };
-        public static int PropertyToID(string name) => name.GetHashCode();
         public int GetPropertyCount() => 0;
         public string GetPropertyName(int index) => "";
         public UnityEngine.Rendering.ShaderPropertyType GetPropertyType(int index) => UnityEngine.Rendering.ShaderPropertyType.Float;
@@ -101,15 +95,12 @@ namespace UnityEngine
         {
             Reinitialize(width, height);
         }
-        public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); return t; } }
-        public static Texture2D blackTexture => new Texture2D(4, 4);
         public bool Reinitialize(int w, int h)
         {
             width = w; height = h; pixels = new Color[w * h];
             return true;
         }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
         public void SetPixels32(Color32[] colors) => pixels = colors.Select(c => (Color)c).ToArray();
         public void ReadPixels(Rect source, int destX, int destY) { }
@@ -160,7 +151,6 @@ namespace UnityEngine
             EnabledKeywords.UnionWith(source.EnabledKeywords);
         }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public bool HasProperty(string name) => true;
         public bool HasProperty(int id) => true;
         public void SetColor(string name, Color c) => props[name] = c;
@@ -170,14 +160,11 @@ namespace UnityEngine
         public void SetInt(string name, int i) => props[name] = (float)i;
         public void SetTexture(string name, Texture t) => props[name] = t;
         public Texture GetTexture(string name) => props.TryGetValue(name, out var v) ? v as Texture : null;
-        public void SetVector(string name, Vector4 v) => props[name] = v;
         public Vector4 GetVector(string name) => props.TryGetValue(name, out var v) && v is Vector4 x ? x : Vector4.zero;
         public void SetTextureOffset(string name, Vector2 offset) => props[name + "_ST_offset"] = offset;
         public void SetTextureScale(string name, Vector2 scale) => props[name + "_ST_scale"] = scale;
         public string[] shaderKeywords { get => EnabledKeywords.ToArray(); set { EnabledKeywords.Clear(); EnabledKeywords.UnionWith(value); } }
         public void EnableKeyword(string k) => EnabledKeywords.Add(k);
-        public void DisableKeyword(string k) => EnabledKeywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => EnabledKeywords.Contains(k);
         public void SetOverrideTag(string tag, string value) => props["tag:" + tag] = value;
     }
 
@@ -214,7 +201,6 @@ namespace UnityEngine
         public UnityEngine.Rendering.ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public void GetPropertyBlock(MaterialPropertyBlock block) => block.CopyFrom(this.block);
         public void SetPropertyBlock(MaterialPropertyBlock block) => this.block.CopyFrom(block);
         public void GetPropertyBlock(MaterialPropertyBlock block, int materialIndex) => block.CopyFrom(GetBlock(materialIndex));
@@ -237,30 +223,11 @@ namespace UnityEngine
     }
 
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-    }
-    public class LineRenderer : Renderer
-    {
-        public int positionCount { get; set; }
-        public float startWidth { get; set; }
-        public float endWidth { get; set; }
-        public float widthMultiplier { get; set; } = 1f;
-        public Color startColor { get; set; }
-        public Color endColor { get; set; }
-        public bool useWorldSpace { get; set; } = true;
-        readonly Dictionary<int, Vector3> points = new Dictionary<int, Vector3>();
-        public void SetPosition(int index, Vector3 p) => points[index] = p;
-        public Vector3 GetPosition(int index) => points.TryGetValue(index, out var p) ? p : Vector3.zero;
-        public void SetPositions(Vector3[] ps) { for (int i = 0; i < ps.Length; i++) points[i] = ps[i]; }
-    }
     public class TrailRenderer : Renderer
     {
         public float time { get; set; }
         public float startWidth { get; set; }
         public float endWidth { get; set; }
-        public bool emitting { get; set; } = true;
         public void Clear() { }
     }
     public class MeshFilter : Component
@@ -282,40 +249,26 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
-        public float bounceIntensity { get; set; } = 1f;
         public int cullingMask { get; set; } = -1;
         public LightRenderMode renderMode { get; set; }
     }
     public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
     public class Camera : Behaviour
     {
         public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.CompareTag("MainCamera"))
             ?? Object.FindFirstObjectByType<Camera>();
         public static Camera current => main;
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public Color backgroundColor { get; set; }
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public int cullingMask { get; set; } = -1;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
         public Vector3 WorldToScreenPoint(Vector3 p)
         {
             var local = transform.InverseTransformPoint(p);
             if (Mathf.Abs(local.z) < 1e-5f) local.z = 1e-5f;
             float f = Screen.height * 0.5f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
             return new Vector3(Screen.width * 0.5f + local.x / local.z * f, Screen.height * 0.5f + local.y / local.z * f, local.z);
-        }
-        public Vector3 WorldToViewportPoint(Vector3 p)
-        {
-            var s = WorldToScreenPoint(p);
-            return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z);
         }
     }
 
@@ -327,10 +280,6 @@ namespace UnityEngine
         public static Color ambientGroundColor { get; set; } = new Color(0.2f, 0.2f, 0.2f);
         public static float ambientIntensity { get; set; } = 1f;
         public static float reflectionIntensity { get; set; } = 1f;
-        public static bool fog { get; set; }
-        public static Color fogColor { get; set; }
-        public static float fogDensity { get; set; }
-        public static Material skybox { get; set; }
         public static Light sun { get; set; }
     }
 

@@ -39,17 +39,10 @@ namespace UnityEngine
         /// <summary>Sets the number of splat layers (the stand-in's way to shape a course).</summary>
         public void SetAlphamapLayers(int layers) => alphamaps = new float[alphamapHeight, alphamapWidth, layers];
 
-        public float[,] GetHeights(int xBase, int yBase, int width, int height)
-        {
-            var r = new float[height, width];
-            for (int y = 0; y < height; y++) for (int x = 0; x < width; x++) r[y, x] = heights[yBase + y, xBase + x];
-            return r;
-        }
         public void SetHeights(int xBase, int yBase, float[,] h)
         {
             for (int y = 0; y < h.GetLength(0); y++) for (int x = 0; x < h.GetLength(1); x++) heights[yBase + y, xBase + x] = h[y, x];
         }
-        public float GetHeight(int x, int y) => heights[Mathf.Clamp(y, 0, heightmapResolution - 1), Mathf.Clamp(x, 0, heightmapResolution - 1)] * size.y;
         public float GetInterpolatedHeight(float nx, float nz)
         {
             int r = heightmapResolution - 1;
@@ -99,24 +92,18 @@ namespace UnityEngine
 
     public class TerrainLayer : Object
     {
-        public Texture2D diffuseTexture { get; set; }
     }
 
     public class Terrain : Behaviour
     {
-        public static Terrain activeTerrain => activeTerrains.FirstOrDefault();
         public static Terrain[] activeTerrains => Object.FindObjectsByType<Terrain>(FindObjectsSortMode.None);
         public TerrainData terrainData { get; set; }
-        public bool drawTreesAndFoliage { get; set; } = true;
-        public bool drawHeightmap { get; set; } = true;
-        public Material materialTemplate { get; set; }
         public Vector3 GetPosition() => transform.position;
         public float SampleHeight(Vector3 worldPosition)
         {
             var p = worldPosition - GetPosition();
             return terrainData.GetInterpolatedHeight(p.x / terrainData.size.x, p.z / terrainData.size.z);
         }
-        public void Flush() { }
     }
 
     public class TerrainCollider : Collider

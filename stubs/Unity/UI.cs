@@ -18,7 +18,6 @@ namespace UnityEngine.Events
         protected internal readonly List<(Object target, string method)> persistent = new List<(Object, string)>();
         public int GetPersistentEventCount() => persistent.Count;
         public string GetPersistentMethodName(int index) => persistent[index].method;
-        public Object GetPersistentTarget(int index) => persistent[index].target;
         /// <summary>The stand-in's way to give an event an editor-made listener.</summary>
         public void AddPersistentListener(Object target, string method) => persistent.Add((target, method));
         protected void InvokePersistent(object[] args)
@@ -87,7 +86,6 @@ namespace UnityEngine
         {
             var s = sizeDelta; if (axis == Axis.Horizontal) s.x = size; else s.y = size; sizeDelta = s;
         }
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size) { }
         public void GetWorldCorners(Vector3[] corners)
         {
             var r = rect;
@@ -97,7 +95,6 @@ namespace UnityEngine
             corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
         }
         public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
 
         internal override void CopyTo(Transform other)
         {
@@ -143,19 +140,12 @@ namespace UnityEngine
             => rect != null && rect.ScreenRect().Contains(screenPoint);
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam != null ? (Vector2)cam.WorldToScreenPoint(worldPoint) : (Vector2)worldPoint;
-        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
-        {
-            var r = rect.ScreenRect();
-            localPoint = screenPoint - r.center;
-            return true;
-        }
     }
 
     public class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public Camera worldCamera { get; set; }
         public Canvas rootCanvas { get { Canvas c = this; for (var t = transform.parent; t != null; t = t.parent) { var p = t.GetComponent<Canvas>(); if (p != null) c = p; } return c; } }
@@ -176,14 +166,8 @@ namespace UnityEngine
     {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
-    public class CanvasRenderer : Component
-    {
-        public void SetAlpha(float a) { }
-    }
 }
 
 namespace UnityEngine.UI
@@ -214,16 +198,11 @@ namespace UnityEngine.UI
         public bool raycastTarget { get; set; } = true;
         public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
-        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
         public Canvas canvas => GetComponentInParent<Canvas>();
-        public void SetAllDirty() { }
-        public void SetVerticesDirty() { }
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { var c = color; c.a = alpha; color = c; }
     }
 
     public class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Text : MaskableGraphic
@@ -236,7 +215,6 @@ namespace UnityEngine.UI
         public bool supportRichText { get; set; } = true;
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
-        public bool resizeTextForBestFit { get; set; }
         public float lineSpacing { get; set; } = 1f;
         public float preferredWidth => text.Length * fontSize * 0.5f;
         public float preferredHeight => fontSize * 1.2f * (text.Count(ch => ch == '\n') + 1);
@@ -245,21 +223,10 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get => sprite; set => sprite = value; }
         public bool preserveAspect { get; set; }
         public Type type { get; set; }
-        public FillMethod fillMethod { get; set; }
-        public float fillAmount { get; set; } = 1f;
-        public int fillOrigin { get; set; }
-        public bool fillClockwise { get; set; } = true;
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
-    }
-
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture { get; set; }
     }
 
     public struct ColorBlock
@@ -282,10 +249,6 @@ namespace UnityEngine.UI
     {
         public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         public Mode mode { get; set; }
-        public Selectable selectOnUp { get; set; }
-        public Selectable selectOnDown { get; set; }
-        public Selectable selectOnLeft { get; set; }
-        public Selectable selectOnRight { get; set; }
         public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
@@ -297,7 +260,6 @@ namespace UnityEngine.UI
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public virtual void Select() { if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject); }
-        public bool IsInteractable() => interactable;
     }
 
     public class Button : Selectable
@@ -312,7 +274,6 @@ namespace UnityEngine.UI
         bool on;
         public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
         public bool isOn { get => on; set { if (on == value) return; on = value; onValueChanged.Invoke(value); } }
-        public void SetIsOnWithoutNotify(bool value) => on = value;
     }
 
     public class Slider : Selectable
@@ -333,7 +294,6 @@ namespace UnityEngine.UI
                 v = nv; onValueChanged.Invoke(nv);
             }
         }
-        public float normalizedValue { get => Mathf.InverseLerp(minValue, maxValue, v); set => this.value = Mathf.Lerp(minValue, maxValue, value); }
         public void SetValueWithoutNotify(float value) => v = Mathf.Clamp(wholeNumbers ? Mathf.Round(value) : value, minValue, maxValue);
     }
 
@@ -341,29 +301,21 @@ namespace UnityEngine.UI
     {
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
-        public Vector2 normalizedPosition { get; set; }
         public float verticalNormalizedPosition { get; set; } = 1f;
-        public float horizontalNormalizedPosition { get; set; }
         public bool vertical { get; set; } = true;
         public bool horizontal { get; set; } = true;
-        public void StopMovement() { }
     }
 
     public class LayoutElement : UIBehaviour
     {
-        public float minWidth { get; set; } = -1f;
         public float minHeight { get; set; } = -1f;
         public float preferredWidth { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
-        public bool ignoreLayout { get; set; }
     }
 
     public abstract class LayoutGroup : UIBehaviour
     {
         public RectOffset padding { get; set; } = new RectOffset();
-        public TextAnchor childAlignment { get; set; }
     }
     public class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
@@ -372,62 +324,33 @@ namespace UnityEngine.UI
         public bool childControlHeight { get; set; } = true;
         public bool childForceExpandWidth { get; set; } = true;
         public bool childForceExpandHeight { get; set; } = true;
-        public bool childScaleWidth { get; set; }
-        public bool childScaleHeight { get; set; }
     }
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class GridLayoutGroup : LayoutGroup
-    {
-        public Vector2 cellSize { get; set; }
-        public Vector2 spacing { get; set; }
-    }
-
-    public class ContentSizeFitter : UIBehaviour
-    {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit { get; set; }
-        public FitMode verticalFit { get; set; }
-    }
 
     public static class LayoutRebuilder
     {
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
         public static void MarkLayoutForRebuild(RectTransform rect) { }
     }
-
-    public class Mask : UIBehaviour
-    {
-        public bool showMaskGraphic { get; set; } = true;
-    }
-    public class RectMask2D : UIBehaviour { }
 
     public struct UIVertex
     {
         public Vector3 position;
         public Color32 color;
-        public Vector4 uv0;
         public Vector3 normal;
         public Vector4 tangent;
-        public static UIVertex simpleVert => new UIVertex { color = new Color32(255, 255, 255, 255), normal = Vector3.back };
     }
 
     public class VertexHelper
     {
         readonly List<UIVertex> verts = new List<UIVertex>();
         readonly List<int> indices = new List<int>();
-        public int currentVertCount => verts.Count;
-        public int currentIndexCount => indices.Count;
         public void GetUIVertexStream(List<UIVertex> stream) { stream.Clear(); stream.AddRange(indices.Select(i => verts[i])); }
         public void AddUIVertexTriangleStream(List<UIVertex> stream)
         {
             foreach (var v in stream) { indices.Add(verts.Count); verts.Add(v); }
         }
         public void Clear() { verts.Clear(); indices.Clear(); }
-        public void PopulateUIVertex(ref UIVertex v, int i) => v = verts[i];
-        public void SetUIVertex(UIVertex v, int i) => verts[i] = v;
-        public void AddVert(UIVertex v) => verts.Add(v);
-        public void AddTriangle(int a, int b, int c) { indices.Add(a); indices.Add(b); indices.Add(c); }
     }
 
     public interface IMeshModifier
@@ -455,34 +378,24 @@ namespace UnityEngine.EventSystems
 {
     public class BaseEventData
     {
-        public GameObject selectedObject { get; set; }
     }
     public class PointerEventData : BaseEventData
     {
         public enum InputButton { Left, Right, Middle }
         public Vector2 position { get; set; }
         public InputButton button { get; set; }
-        public GameObject pointerEnter { get; set; }
         public PointerEventData(EventSystem eventSystem) { }
     }
-    public class AxisEventData : BaseEventData { }
 
     public interface IEventSystemHandler { }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
-    public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
-    public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
 
     public class EventSystem : UI.UIBehaviour
     {
         public static EventSystem current => Object.FindFirstObjectByType<EventSystem>();
         public GameObject currentSelectedGameObject { get; private set; }
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
-        public bool IsPointerOverGameObject() => false;
     }
 }
 
@@ -498,9 +411,6 @@ namespace TMPro
     {
         public virtual string text { get; set; } = "";
         public float fontSize { get; set; } = 36f;
-        public bool enableAutoSizing { get; set; }
-        public float fontSizeMin { get; set; }
-        public float fontSizeMax { get; set; }
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; }
         public bool enableWordWrapping { get; set; } = true;
@@ -508,16 +418,10 @@ namespace TMPro
         public bool richText { get; set; } = true;
         public TMP_FontAsset font { get; set; }
         public UnityEngine.Material fontSharedMaterial { get; set; }
-        public float characterSpacing { get; set; }
         public float lineSpacing { get; set; }
-        public UnityEngine.Color32 faceColor { get; set; }
-        public UnityEngine.Color outlineColor { get; set; }
-        public float outlineWidth { get; set; }
         public UnityEngine.Vector4 margin { get; set; }
         public float preferredWidth => text.Length * fontSize * 0.5f;
         public float preferredHeight => fontSize * 1.2f * (text.Count(ch => ch == '\n') + 1);
-        public void SetText(string t) => text = t;
-        public void ForceMeshUpdate() { }
     }
 
     public class TMP_Dropdown : UnityEngine.UI.Selectable
