@@ -164,7 +164,7 @@ public static class Match
 
     /// <summary>The hole: a cup mesh 1 m across with its mesh collider, the game's three
     /// triggers, backup colliders under the rim, a fade plane and a flag.</summary>
-    static GolfHole BuildHole(Vector3 at)
+    public static GolfHole BuildHole(Vector3 at)
     {
         var go = Add(new GameObject("Hole"));
         go.SetActive(false);

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using HarmonyLib;
 using HoleSizeMod;
 using Mirror;
@@ -20,7 +19,7 @@ namespace ChaosMod.Tests
         static GolfHole LoadHole(Vector3 at)
         {
             UnityEngine.Object.DestroyImmediate(GolfHoleManager.MainHole.gameObject);
-            var hole = (GolfHole)typeof(Match).GetMethod("BuildHole", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { at });
+            var hole = Match.BuildHole(at);
             Engine.Step();
             return hole;
         }
