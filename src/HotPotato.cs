@@ -832,7 +832,7 @@ namespace SuperBattleGolfChaosMod {
             return (guid != 0UL && PlayerInfo.playerInfoPerPlayerGuid.TryGetValue(guid, out pi)) ? pi : null;
         }
 
-        static List<PlayerInfo> Golfers() {
+        internal static List<PlayerInfo> Golfers() {
             var res = new List<PlayerInfo>();
             foreach (var pi in PlayerInfo.playerInfoPerPlayerGuid.Values)
                 if (pi != null && pi.PlayerId != null && pi.PlayerId.Guid != 0UL) res.Add(pi);

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Mirror;
 using UnityEngine;
 
@@ -23,9 +22,7 @@ namespace SuperBattleGolfChaosMod
             // Only the host picks the hunter; clients read it from the lobby.
             if (!NetworkServer.active)
                 return;
-            var golfers = new List<PlayerInfo>();
-            foreach (var pi in PlayerInfo.playerInfoPerPlayerGuid.Values)
-                if (pi != null && pi.PlayerId != null && pi.PlayerId.Guid != 0UL) golfers.Add(pi);
+            var golfers = HotPotato.Golfers();
             // With no golfers there is no hunter.
             HostValue = golfers.Count > 0 ? golfers[UnityEngine.Random.Range(0, golfers.Count)].PlayerId.Guid.ToString() : "";
             LobbySync.HostShare(Key, HostValue);

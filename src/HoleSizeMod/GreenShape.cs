@@ -109,13 +109,7 @@ namespace HoleSizeMod
             if (x < 0 || z < 0 || x >= maps.GetLength(1) || z >= maps.GetLength(0))
                 return -1;
 
-            int best = 0;
-            for (int l = 1; l < maps.GetLength(2); l++)
-            {
-                if (maps[z, x, l] > maps[z, x, best])
-                    best = l;
-            }
-            return best;
+            return TerrainCollarRepainter.DominantLayer(maps, z, x, maps.GetLength(2));
         }
     }
 }

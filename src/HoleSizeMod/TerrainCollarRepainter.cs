@@ -282,7 +282,7 @@ namespace HoleSizeMod
         /// Returns the index of the heaviest layer at one texel. Ties go to the lowest index, and
         /// zero layers give 0.
         /// </summary>
-        private static int DominantLayer(float[,,] sample, int z, int x, int layerCount)
+        internal static int DominantLayer(float[,,] sample, int z, int x, int layerCount)
         {
             int best = 0;
             float bestWeight = -1f;
