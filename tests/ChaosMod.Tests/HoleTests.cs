@@ -75,15 +75,6 @@ namespace ChaosMod.Tests
             return n;
         }
 
-        /// <summary>Acts as the guest of the host's lobby, then as the host again.</summary>
-        static void Guest(Action body)
-        {
-            BEosLobby.CurrentUserId = Match.GuestUser;
-            NetworkServer.active = false;
-            try { body(); }
-            finally { BEosLobby.CurrentUserId = Match.HostUser; NetworkServer.active = true; LobbySync.RefreshNow(); }
-        }
-
         [Fact]
         public void FixedSizeWidensTheCupCollidersTerrainHoleAndGrassAndIsShared()
         {
@@ -139,7 +130,7 @@ namespace ChaosMod.Tests
             var to = At(3f, 23f);
             LobbySync.PublishWander(Match.Scene, to);
             var hole = Match.Hole.transform;
-            Guest(() => Assert.True(World.RunUntil(() => Flat(hole.position, to) < 0.01f, 3f)));
+            World.AsGuest(() => Assert.True(World.RunUntil(() => Flat(hole.position, to) < 0.01f, 3f)));
             Assert.False(Solid(to));
         }
 
@@ -230,7 +221,7 @@ namespace ChaosMod.Tests
             // The host's setting changes to 6 after this hole settled at 4.
             Plugin.HoleScale.Value = 6f;
             LobbySync.RefreshNow();
-            Guest(() =>
+            World.AsGuest(() =>
             {
                 var hole = LoadHole(At(0f, 20f));
                 Assert.Equal(LobbySync.Role.ClientHostModded, LobbySync.CurrentRole);

@@ -45,14 +45,6 @@ namespace ChaosMod.Tests
             ("chaosmod_gift", "1|4"), ("chaosmod_wanderset", "1|12|9"), ("chaosmod_events", "30|Tipsy,Huh"),
         };
 
-        static void Guest(Action body)
-        {
-            BEosLobby.CurrentUserId = Match.GuestUser;
-            NetworkServer.active = false;
-            try { body(); }
-            finally { BEosLobby.CurrentUserId = Match.HostUser; NetworkServer.active = true; LobbySync.RefreshNow(); }
-        }
-
         static void MenuOpen(Action body)
         {
             Keyboard.current.Press(ModMenu.ToggleKey.Value);
@@ -124,7 +116,7 @@ namespace ChaosMod.Tests
         {
             World.Host();
             HostSettings();
-            Guest(() =>
+            World.AsGuest(() =>
             {
                 // The guest's own settings differ; the host's are in force.
                 foreach (var entry in World.Plugin<StartUpName>().Config.Values.Concat(World.Plugin<HoleSizeMod.Plugin>().Config.Values))

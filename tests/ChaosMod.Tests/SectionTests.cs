@@ -45,16 +45,8 @@ namespace ChaosMod.Tests
         static void Guest(Action body)
         {
             Engine.Run(1.1f);
-            BEosLobby.CurrentUserId = Match.GuestUser;
-            NetworkServer.active = false;
             NetworkClient.active = true;
-            try { body(); }
-            finally
-            {
-                BEosLobby.CurrentUserId = Match.HostUser;
-                NetworkServer.active = true;
-                LobbySync.RefreshNow();
-            }
+            World.AsGuest(body);
         }
 
         /// <summary>Lets LobbySync poll as the guest and draws the section; a vanilla host has no

@@ -63,6 +63,16 @@ namespace ChaosMod.Tests
             return condition();
         }
 
+        /// <summary>Acts as the guest of the host's lobby (a client, not the server), then as the
+        /// host again.</summary>
+        public static void AsGuest(Action body)
+        {
+            BEosLobby.CurrentUserId = Match.GuestUser;
+            Mirror.NetworkServer.active = false;
+            try { body(); }
+            finally { BEosLobby.CurrentUserId = Match.HostUser; Mirror.NetworkServer.active = true; LobbySync.RefreshNow(); }
+        }
+
         /// <summary>Starts an event the way the scheduler does (RandomEvents.StartEvent).</summary>
         public static RandomEvent StartEvent(string id)
         {

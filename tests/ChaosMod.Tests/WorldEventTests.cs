@@ -35,20 +35,12 @@ namespace ChaosMod.Tests
         static void AsClient(Action act)
         {
             LobbySync.RefreshNow();
-            BEosLobby.CurrentUserId = Match.GuestUser;
-            NetworkServer.active = false;
-            try
+            World.AsGuest(() =>
             {
                 LobbySync.RefreshNow();
                 Assert.Equal(LobbySync.Role.ClientHostModded, LobbySync.CurrentRole);
                 act();
-            }
-            finally
-            {
-                BEosLobby.CurrentUserId = Match.HostUser;
-                NetworkServer.active = true;
-                LobbySync.RefreshNow();
-            }
+            });
         }
 
         /// <summary>A new match whose lobby holds the value the last host shared, joined as a client
