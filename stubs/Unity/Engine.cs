@@ -213,7 +213,6 @@ namespace UnityEngine
             switch (waiting)
             {
                 case null: return phase == null;
-                case WaitForSeconds w: return false;
                 case WaitForEndOfFrame _: return phase == typeof(WaitForEndOfFrame);
                 case WaitForFixedUpdate _: return phase == typeof(WaitForFixedUpdate);
                 case Coroutine inner: return inner.Done && phase == null;
