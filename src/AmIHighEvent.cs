@@ -109,8 +109,8 @@ namespace SuperBattleGolfChaosMod
             float pitch = 1.5f * Mathf.Sin(t * 1.1f + 1.0f) * Weight;
             float roll = 1.5f * Mathf.Sin(t * 0.9f + 2.0f) * Weight;
             // Multiplying on the right turns in camera space. Euler takes x, y, z, so pitch turns
-            // about local x, roll about y and yaw about z.
-            cam.transform.rotation = savedRot * Quaternion.Euler(pitch, roll, yaw);
+            // about local x, yaw about y and roll about z.
+            cam.transform.rotation = savedRot * Quaternion.Euler(pitch, yaw, roll);
             // Field of view moves ±7 degrees at full weight and stays within 20 to 120.
             cam.fieldOfView = Mathf.Clamp(savedFov + 7f * Mathf.Sin(t * 0.8f) * Weight, 20f, 120f);
             // The camera is remembered so AfterRender restores only the one that was changed.

@@ -41,8 +41,10 @@ namespace HoleSizeMod
         public const float RandomMinJump = 2f;
         public static readonly float[] RandomSizes =
             { 0.25f, 0.5f, 1f, 2f, 3f, 4f, 5f, 6f, 7f, 8f, 9f, 10f, 11f, 12f, 13f, 14f, 15f };
-        /// <summary>The biggest hole Random mode can roll: 5 with Limited on, otherwise 15.</summary>
-        public static float RandomMax => LobbySync.EffectiveHolesLimited ? LimitedMax : MaxScale;
+        /// <summary>The biggest hole Random mode can roll: 5 with Limited on, otherwise 15, and no
+        /// more than the wandering hole's MaxHoleScale while it is on.</summary>
+        public static float RandomMax => Mathf.Min(LobbySync.EffectiveHolesLimited ? LimitedMax : MaxScale,
+            SuperBattleGolfChaosMod.WanderingHole.EffectiveOn ? SuperBattleGolfChaosMod.WanderingHole.MaxHoleScale : MaxScale);
         /// <summary>
         /// Fully qualified because the Random config field shadows the System.Random type name
         /// inside this class.

@@ -38,11 +38,12 @@ public class GolfBall : NetworkBehaviour
 
     void FixedUpdate() => OnFixedBUpdate();
 
-    /// <summary>The ball's physics step: a grounded ball is damped.</summary>
+    /// <summary>The ball's physics step: a grounded ball is damped, a flying one takes air drag and wind.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnFixedBUpdate()
     {
         if (IsGrounded) ApplyLinearDamping();
+        else GetComponent<Hittable>()?.ApplyAirDamping(0.001f, 0.0005f, 0.002f, shouldApplyWind: true);
     }
 
     /// <summary>Slows the body by its Rigidbody.linearDamping over one fixed step.</summary>

@@ -1,7 +1,8 @@
 // Stand-in for the host's part of a match: builds what the game's course scene and network
 // session would hold (a terrain with a green, the hole with its cup, triggers and backup
 // colliders, the managers, the item data and an item spawner, a sun, the rocket and landmine
-// prefabs, the camera, players with their balls, and a lobby), so the mod runs as it would in a
+// prefabs, the camera, a swing power bar, players with their balls, and a lobby; the wind is
+// rolled), so the mod runs as it would in a
 // hosted match. Used by the example and the tests.
 using System.Collections.Generic;
 using System.Linq;
@@ -47,6 +48,7 @@ public static class Match
         var cam = Add(new GameObject("Main Camera") { tag = "MainCamera" });
         cam.AddComponent<Camera>();
         cam.AddComponent<OrbitCameraModule>();
+        cam.AddComponent<FirstPersonCameraModule>();
         cam.transform.position = new Vector3(0f, 8f, -12f);
 
         Terrain = BuildTerrain();
@@ -74,6 +76,9 @@ public static class Match
         Other = AddPlayer("Guest", GuestGuid, new Vector3(2f, Ground(2f, -20f), -20f), false);
         Hole = BuildHole(new Vector3(0f, Ground(0f, 20f), 20f));
         Menu = Add(PauseMenu.Build().gameObject).GetComponent<PauseMenu>();
+        Add(new GameObject("Swing Power Bar")).AddComponent<SwingPowerBarUi>();
+        // The server rolls the wind as a hole starts.
+        WindManager.Instance.RandomizeWind();
     }
 
     /// <summary>Tears the match down: back to the menu, offline, no lobby.</summary>
@@ -137,6 +142,7 @@ public static class Match
         go.AddComponent<Rigidbody>();
         go.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
         go.AddComponent<Entity>();
+        go.AddComponent<Hittable>();
         var info = go.AddComponent<PlayerInfo>();
         go.AddComponent<PlayerMovement>();
         var golfer = go.AddComponent<PlayerGolfer>();
@@ -153,10 +159,14 @@ public static class Match
         ball.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Ball" };
         ball.AddComponent<MeshRenderer>();
         var golfBall = ball.AddComponent<GolfBall>();
+        golfBall.IsGrounded = true; // at rest on the ground
         var icon = new GameObject("Icon");
         icon.transform.SetParent(ball.transform, false);
         golfBall.worldspaceIcon = icon.AddComponent<WorldspaceIconUi>();
-        ball.AddComponent<Hittable>();
+        var hittable = ball.AddComponent<Hittable>();
+        hittable.SwingSettings.MaxPowerSwingHitSpeed = 40f;
+        hittable.SwingSettings.MaxPowerPuttHitSpeed = 10f;
+        hittable.settings.Wind.WindFactor = hittable.settings.Wind.CrossWindFactor = 1f;
         golfBall.Networkowner = golfer;
         golfer.NetworkownBall = golfBall;
         return info;

@@ -151,6 +151,7 @@ namespace UnityEngine
             Each("Update");
             RunCoroutines(null);
             Each("LateUpdate");
+            if (Camera.main != null) Rendering.RenderPipelineManager.RenderCamera(Camera.main);
             GUI.BeginPass();
             Each("OnGUI");
             GUI.EndPass();

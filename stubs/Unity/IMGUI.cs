@@ -89,10 +89,10 @@ namespace UnityEngine
         public static Color backgroundColor { get; set; } = Color.white;
         public static int depth { get; set; }
 
-        /// <summary>Clicks, in the next OnGUI pass, the first enabled button with this label that
-        /// comes after a label containing <paramref name="after"/> (or the first one at all).</summary>
+        /// <summary>Clicks, in the next OnGUI pass, the first button with this label that comes after
+        /// a label containing <paramref name="after"/> (or the first one at all); a disabled one takes no click.</summary>
         public static void Click(string label, string after = null) { pendingClick = (label, after); clickDone = false; }
-        /// <summary>Sets the first slider drawn after a label containing <paramref name="after"/>.</summary>
+        /// <summary>Sets the first slider drawn after a label containing <paramref name="after"/>, unless it is disabled.</summary>
         public static void Slide(string after, float value) { pendingSlide = (after, value); slideDone = false; }
 
         internal static void BeginPass() { building.Clear(); lastLabel = ""; enabled = true; }
@@ -112,11 +112,11 @@ namespace UnityEngine
         internal static bool Button(string text)
         {
             Record("Button", text);
-            if (pendingClick is var (label, after) && !clickDone && enabled && text == label
+            if (pendingClick is var (label, after) && !clickDone && text == label
                 && (after == null || lastLabel.Contains(after)))
             {
                 clickDone = true;
-                return true;
+                return enabled;
             }
             return false;
         }
@@ -124,7 +124,7 @@ namespace UnityEngine
         internal static float Slider(float value)
         {
             Record("Slider", value.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            if (pendingSlide is var (after, v) && !slideDone && enabled && lastLabel.Contains(after)) { slideDone = true; return v; }
+            if (pendingSlide is var (after, v) && !slideDone && lastLabel.Contains(after)) { slideDone = true; if (enabled) return v; }
             return value;
         }
 

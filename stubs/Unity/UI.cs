@@ -15,7 +15,7 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase : ICloneableForCopy
     {
         /// <summary>Listeners set up in the editor: target object and method name.</summary>
-        protected internal readonly List<(Object target, string method)> persistent = new List<(Object, string)>();
+        protected internal List<(Object target, string method)> persistent = new List<(Object, string)>();
         public int GetPersistentEventCount() => persistent.Count;
         public string GetPersistentMethodName(int index) => persistent[index].method;
         /// <summary>The stand-in's way to give an event an editor-made listener.</summary>
@@ -35,7 +35,7 @@ namespace UnityEngine.Events
         {
             var copy = (UnityEventBase)MemberwiseClone();
             copy.Reinit();
-            foreach (var p in persistent) copy.persistent.Add((map(p.target), p.method));
+            copy.persistent = persistent.Select(p => (map(p.target), p.method)).ToList();
             return copy;
         }
         internal abstract void Reinit();
@@ -52,7 +52,7 @@ namespace UnityEngine.Events
             InvokePersistent(Array.Empty<object>());
             foreach (var l in listeners.ToList()) l();
         }
-        internal override void Reinit() { listeners = new List<UnityAction>(listeners); persistent.Clear(); }
+        internal override void Reinit() { listeners = new List<UnityAction>(listeners); }
     }
 
     public class UnityEvent<T0> : UnityEventBase
@@ -66,7 +66,7 @@ namespace UnityEngine.Events
             InvokePersistent(new object[] { arg });
             foreach (var l in listeners.ToList()) l(arg);
         }
-        internal override void Reinit() { listeners = new List<UnityAction<T0>>(listeners); persistent.Clear(); }
+        internal override void Reinit() { listeners = new List<UnityAction<T0>>(listeners); }
     }
 }
 

@@ -58,14 +58,13 @@ namespace ChaosMod.Tests
             Near(Vector3.zero, rb.linearVelocity);
 
             // A swing knocks it loose; just after, nothing catches it, and never its own golfer.
-            b.GetComponent<Hittable>().SwingSettings.MaxPowerSwingHitSpeed = 20f;
             SwingAt(b);
             b.OnCollisionEnter(Contact(b, Vector3.up, 3f));
             Engine.Step();
-            Near(Vector3.forward * 20f, rb.linearVelocity);
+            Near(Vector3.forward * 40f, rb.linearVelocity);
             Engine.Run(0.5f);
             b.OnCollisionEnter(Contact(b, Vector3.up, 3f, Match.Local.GetComponent<Collider>()));
-            Near(Vector3.forward * 20f, rb.linearVelocity);
+            Near(Vector3.forward * 40f, rb.linearVelocity);
 
             // The other golfer catches it: it rides along, not colliding with them, until the event ends.
             var carrier = Match.Other.GetComponent<Collider>();
@@ -83,23 +82,27 @@ namespace ChaosMod.Tests
         public void FeatherweightDoublesTheWindOnAFlyingBall()
         {
             World.Host();
-            var wind = Object.FindFirstObjectByType<WindManager>();
-            wind.NetworkcurrentWindAngle = 0;
-            wind.NetworkcurrentWindSpeed = 10;
-            var h = Ball(Match.Local).GetComponent<Hittable>();
-            h.settings.Wind.WindFactor = h.settings.Wind.CrossWindFactor = 1f;
-            float Drift(float drag, float rocketDrag, bool windy)
+            WindManager.Instance.NetworkcurrentWindAngle = 0;
+            WindManager.Instance.NetworkcurrentWindSpeed = 10;
+            var b = Ball(Match.Local);
+            var h = b.GetComponent<Hittable>();
+            b.IsGrounded = false;
+            float Drift(SwingType swing)
             {
-                Body(Ball(Match.Local)).linearVelocity = Vector3.zero;
-                h.ApplyAirDamping(drag, rocketDrag, 0f, windy);
-                return R(Body(Ball(Match.Local)).linearVelocity.z);
+                h.currentlySwungSwingType = swing;
+                Body(b).linearVelocity = Vector3.zero;
+                Engine.Step();
+                return Body(b).linearVelocity.z;
             }
-            Assert.Equal(0.2f, Drift(0.01f, 0f, true));
+            float plain = Drift(SwingType.None), rocket = Drift(SwingType.RocketDriver);
+            Assert.True(plain > 0f && rocket != plain);
+            // Twice the wind against a drag that grows with the square of the speed: eight times the drift.
             World.StartEvent("Featherweight");
-            Assert.Equal(1.6f, Drift(0.01f, 0f, true));
-            Assert.Equal(0f, Drift(0.01f, 0f, false));
-            h.currentlySwungSwingType = SwingType.RocketDriver;
-            Assert.Equal(1.6f, Drift(0f, 0.01f, true));
+            Assert.Equal(8f * plain, Drift(SwingType.None), 4);
+            Assert.Equal(8f * rocket, Drift(SwingType.RocketDriver), 4);
+            // Perfect Aim takes the wind away first, and Featherweight leaves a windless step alone.
+            World.StartEvent("PerfectAim");
+            Assert.Equal(0f, Drift(SwingType.None));
         }
 
         [Fact]
@@ -110,6 +113,7 @@ namespace ChaosMod.Tests
             var b = Ball(Match.Other);
             var r = b.GetComponent<MeshRenderer>();
             Body(b).linearVelocity = new Vector3(0f, 4f, 12f);
+            b.IsGrounded = false;
             Engine.Step();
             Assert.False(r.forceRenderingOff);
             Assert.True(World.RunUntil(() => r.forceRenderingOff, 0.5f));
@@ -204,6 +208,7 @@ namespace ChaosMod.Tests
             World.StartEvent("HomingShot");
             var b = Ball(Match.Local);
             var rb = Body(b);
+            WindManager.Instance.NetworkcurrentWindSpeed = 0; // still air: the drag slows a flight evenly
             float Turn(float speed, bool grounded)
             {
                 var v = new Vector3(speed, 3f, 0f);
@@ -211,8 +216,7 @@ namespace ChaosMod.Tests
                 rb.linearVelocity = v;
                 Engine.Step();
                 var now = rb.linearVelocity;
-                Assert.Equal(3f, now.y);
-                Assert.Equal(speed, new Vector3(now.x, 0f, now.z).magnitude, 3);
+                Assert.Equal(speed / 3f, new Vector3(now.x, 0f, now.z).magnitude / now.y, 3);
                 Assert.True(now.z >= 0f);
                 return R(Vector3.Angle(new Vector3(v.x, 0f, v.z), new Vector3(now.x, 0f, now.z)));
             }

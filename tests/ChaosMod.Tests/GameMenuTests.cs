@@ -13,10 +13,10 @@ namespace ChaosMod.Tests
 {
     public class GameMenuTests
     {
-        /// <summary>Opens match setup on its rules tab as the game does; returns the card content.</summary>
+        /// <summary>Opens match setup with the pause menu's own button, on its rules tab; returns the card content.</summary>
         static Transform OpenRules()
         {
-            Match.Menu.OpenMatchSetup();
+            Match.Menu.menuButtonContainer.transform.Find("Match Setup Button").GetComponent<Button>().onClick.Invoke();
             Match.Menu.matchSetupMenu.GetComponentInChildren<MenuTabs>().SelectTab(1);
             return Match.Menu.matchSetupMenu.rulesTab.swingPower.transform.parent.parent.parent;
         }

@@ -119,6 +119,8 @@ namespace ChaosMod.Tests
             // The grass is back at the old spot and gone at the new one.
             Assert.True(GrassWithin(from, state.RimRadius, to, state.RimRadius + 0.5f) > 0);
             Assert.Equal(0, GrassWithin(to, state.RimRadius));
+            // Random rolls within the wandering hole's cap and keeps its spacing.
+            RandomHoles(WanderingHole.MaxHoleScale);
         }
 
         [Fact]
@@ -138,14 +140,21 @@ namespace ChaosMod.Tests
         public void RandomAndLimitedRollWithinTheirCapsAndSpacing()
         {
             World.Host();
-            Plugin.Random.Value = true;
             Plugin.Limited.Value = true;
+            RandomHoles(Plugin.LimitedMax);
+        }
+
+        /// <summary>With Random on, six holes in a row each get a shared size within max and more
+        /// than RandomMinJump from the one before.</summary>
+        static void RandomHoles(float max)
+        {
+            Plugin.Random.Value = true;
             float last = 0f;
             for (int i = 0; i < 6; i++)
             {
                 LoadHole(At(0f, 20f));
                 float s = Plugin.CurrentHoleScale;
-                Assert.InRange(s, 0.25f, Plugin.LimitedMax);
+                Assert.InRange(s, 0.25f, max);
                 if (i > 0) Assert.True(Mathf.Abs(s - last) > Plugin.RandomMinJump, last + " then " + s);
                 Assert.Contains("|" + s.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + "|", Shared("chaosmod_hole"));
                 last = s;

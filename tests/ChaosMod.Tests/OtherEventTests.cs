@@ -43,7 +43,7 @@ namespace ChaosMod.Tests
 
             RunOut(potato);
             Engine.Run(1f);
-            Assert.Contains(Match.Other.AsGolfer.NetworkownBall.GetComponent<Hittable>().ItemHits, h => h.itemType == ItemType.Rocket);
+            Assert.Contains(Match.Other.GetComponent<Hittable>().ItemHits, h => h.itemType == ItemType.Rocket);
             Assert.Equal(EliminationReason.ChaosMod, Match.Other.AsGolfer.EliminationReason);
             Assert.False(Match.Local.AsGolfer.IsEliminated);
             Assert.Equal(new[] { "0", "0" }, Potato());

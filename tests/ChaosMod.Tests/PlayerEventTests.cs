@@ -59,6 +59,10 @@ namespace ChaosMod.Tests
             orbit.Rotate(new Vector2(3f, 1f));
             Assert.Equal(-3f, orbit.Yaw);
             Assert.Equal(-1f, orbit.Pitch);
+            var firstPerson = GameManager.Camera.GetComponent<FirstPersonCameraModule>();
+            firstPerson.Rotate(new Vector2(3f, 1f));
+            Assert.Equal(-3f, firstPerson.Yaw);
+            Assert.Equal(-1f, firstPerson.Pitch);
         }
 
         [Fact]
@@ -187,10 +191,11 @@ namespace ChaosMod.Tests
             var body = Ball.GetComponent<Rigidbody>();
             Ball.HitWithGolfSwing(Match.Local.AsGolfer, Vector3.forward, 1f, 5f, false, SwingType.None);
             Assert.Equal(Vector3.zero, body.angularVelocity);
-            WindManager.Instance.NetworkcurrentWindSpeed = 10;
-            Ball.settings.Wind.CrossWindFactor = 1f;
-            Ball.ApplyAirDamping(0.01f, 0.01f, 0.01f, true);
-            Assert.Equal(Vector3.zero, body.linearVelocity);
+            // In flight across a side wind, the ball keeps its line.
+            Ball.GetComponent<GolfBall>().IsGrounded = false;
+            WindManager.Instance.NetworkcurrentWindAngle = 90;
+            Engine.Step();
+            Assert.Equal(0f, body.linearVelocity.x);
         }
 
         [Fact]
@@ -198,8 +203,7 @@ namespace ChaosMod.Tests
         {
             World.Host();
             World.StartEvent("SuperStrike");
-            Ball.SwingSettings.MaxPowerSwingHitSpeed = 20f;
-            Assert.Equal(32f, Ball.GetSwingHitSpeed(1f, false), 3);
+            Assert.Equal(64f, Ball.GetSwingHitSpeed(1f, false), 3);
         }
 
         [Fact]
@@ -213,8 +217,6 @@ namespace ChaosMod.Tests
             Assert.Equal(0f, golfer.SwingPitch);
             setPitch.Invoke(golfer, new object[] { 20f, false });
             Assert.Equal(0f, golfer.SwingPitch);
-            Ball.SwingSettings.MaxPowerSwingHitSpeed = 40f;
-            Ball.SwingSettings.MaxPowerPuttHitSpeed = 10f;
             Assert.Equal(64f, Ball.GetSwingHitSpeed(1f, true), 3);
             NewHole(0.25f);
             Assert.Equal(30f, golfer.SwingPitch);
@@ -237,7 +239,7 @@ namespace ChaosMod.Tests
         public void HowHardHidesThePowerBarFillAndStopsTheOverchargeShake()
         {
             World.Host();
-            var bar = new GameObject("Power Bar").AddComponent<SwingPowerBarUi>();
+            var bar = UnityEngine.Object.FindFirstObjectByType<SwingPowerBarUi>();
             World.StartEvent("HowHard");
             bar.SetNormalizedPowerInternal(0.5f);
             Assert.Equal(0f, bar.fillGroup.alpha);
@@ -247,7 +249,6 @@ namespace ChaosMod.Tests
             bar.SetNormalizedPowerInternal(1.2f);
             Assert.Null(Field<object>(bar, "shakeTween"));
             Assert.True(bar.transform.localRotation == Quaternion.identity);
-            UnityEngine.Object.Destroy(bar.gameObject);
         }
 
         [Fact]
@@ -322,14 +323,20 @@ namespace ChaosMod.Tests
             Assert.NotEqual(1f, master.Pitch);
             var flange = master.Dsps.Single(d => d.Type == FMOD.DSP_TYPE.FLANGE);
 
+            // Each frame's render sways the camera and puts it back; the big turn is about its up axis.
             var cam = GameManager.Camera;
             var before = cam.transform.rotation;
-            var during = before;
-            Action<ScriptableRenderContext, Camera> look = (c, k) => during = k.transform.rotation;
+            var biggest = Quaternion.identity;
+            Action<ScriptableRenderContext, Camera> look = (c, k) =>
+            {
+                var sway = Quaternion.Inverse(before) * k.transform.rotation;
+                if (Mathf.Abs(sway.w) < Mathf.Abs(biggest.w)) biggest = sway;
+            };
             RenderPipelineManager.beginCameraRendering += look;
-            RenderPipelineManager.RenderCamera(cam);
+            Engine.Run(3f, 4);
             RenderPipelineManager.beginCameraRendering -= look;
-            Assert.False(during == before);
+            Assert.True(Quaternion.Angle(Quaternion.identity, biggest) > 5f);
+            Assert.True(Mathf.Abs(biggest.y) > 0.9f * new Vector3(biggest.x, biggest.y, biggest.z).magnitude);
             Assert.True(cam.transform.rotation == before);
 
             NewHole(2f);

@@ -54,9 +54,10 @@ namespace ChaosMod.Tests
             Assert.InRange(speed, 50, 150);
             Engine.Run(3f);
             Assert.Equal(speed, Wind.NetworkcurrentWindSpeed);
-            Wind.RandomizeWind();
+            Match.Host(); // the next map: the server rolls its wind
             Assert.InRange(Wind.NetworkcurrentWindSpeed, 50, 150);
 
+            Wind.windSettings.maxHighWindSpeed = 40;
             ChangingWinds.ChaosWind.Value = false;
             Engine.Step();
             Assert.InRange(Wind.NetworkcurrentWindSpeed, 5, 40);
