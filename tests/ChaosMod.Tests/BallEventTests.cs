@@ -112,6 +112,7 @@ namespace ChaosMod.Tests
             World.StartEvent("GhostBalls");
             var b = Ball(Match.Other);
             var r = b.GetComponent<MeshRenderer>();
+            WindManager.Instance.NetworkcurrentWindSpeed = 0; // still air, so only the drag slows the flight
             Body(b).linearVelocity = new Vector3(0f, 4f, 12f);
             b.IsGrounded = false;
             Engine.Step();

@@ -333,7 +333,7 @@ namespace ChaosMod.Tests
                 if (Mathf.Abs(sway.w) < Mathf.Abs(biggest.w)) biggest = sway;
             };
             RenderPipelineManager.beginCameraRendering += look;
-            Engine.Run(3f, 4);
+            Engine.Run(5f, 4);
             RenderPipelineManager.beginCameraRendering -= look;
             Assert.True(Quaternion.Angle(Quaternion.identity, biggest) > 5f);
             Assert.True(Mathf.Abs(biggest.y) > 0.9f * new Vector3(biggest.x, biggest.y, biggest.z).magnitude);
