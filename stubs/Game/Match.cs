@@ -2,8 +2,7 @@
 // session would hold (a terrain with a green, the hole with its cup, triggers and backup
 // colliders, the managers, the item data and an item spawner, a sun, the rocket and landmine
 // prefabs, the camera, a swing power bar, players with their balls, and a lobby; the wind is
-// rolled), so the mod runs as it would in a
-// hosted match. Used by the example and the tests.
+// rolled), so the mod runs as it would in a hosted match. Used by the example and the tests.
 using System.Collections.Generic;
 using System.Linq;
 using Epic.OnlineServices;

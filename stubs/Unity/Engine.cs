@@ -151,7 +151,8 @@ namespace UnityEngine
             Each("Update");
             RunCoroutines(null);
             Each("LateUpdate");
-            if (Camera.main != null) Rendering.RenderPipelineManager.RenderCamera(Camera.main);
+            var main = Camera.main;
+            if (main != null) Rendering.RenderPipelineManager.RenderCamera(main);
             GUI.BeginPass();
             Each("OnGUI");
             GUI.EndPass();
