@@ -50,7 +50,7 @@ namespace SuperBattleGolfChaosMod
             if (me.IsSmokeBombInvisibilityActive) { visibleSince = -1f; return; }    // already cloaked, leave the timer fresh
 
             // -RecloakDelay lets the first cloak pass the delay check at once.
-            if (visibleSince < 0f) visibleSince = cloakedByUs ? Time.time : -RecloakDelay;   // the first cloak goes up at once; after ours drops, wait the full delay
+            if (visibleSince < 0f) { visibleSince = cloakedByUs ? Time.time : -RecloakDelay; cloakedByUs = false; }   // the first cloak goes up at once; after ours drops, wait the full delay
             bool busy = false;
             // If the checks throw, the player is taken as not busy.
             try { busy = !(me.Movement.IsVisible && !me.Movement.IsKnockedOutOrRecovering && !me.Movement.IsRespawning) || me.AsGolfer != null && (me.AsGolfer.IsSwinging || me.AsGolfer.IsChargingSwing); } catch { }

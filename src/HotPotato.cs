@@ -86,6 +86,11 @@ namespace SuperBattleGolfChaosMod {
             holder = gs[UnityEngine.Random.Range(0, gs.Count)].PlayerId.Guid;
             flight.Live = false;
             lastThrowReq.Clear();
+            // Throws still in the lobby are from earlier rounds, so their numbers count as seen.
+            foreach (var m in LobbySync.ReadMembers(KeyThrow)) {
+                int seq;
+                if (int.TryParse((m.Value ?? "").Split('|')[0], out seq)) lastThrowReq[m.Key] = seq;
+            }
             Publish();
             Debug.Log("[ChaosMod] Hot Potato starts with " + NameOf(holder));
         }
@@ -160,7 +165,7 @@ namespace SuperBattleGolfChaosMod {
                     flight.Live = false;
                     Publish();
                     Debug.Log("[ChaosMod] Hot Potato: " + NameOf(flight.Thrower) + " hit " + NameOf(guid));
-                    TakeOutItemsIfMine();
+                    if (guid == LocalGuid()) TakeOutItemsIfMine();
                     return;
                 }
             }

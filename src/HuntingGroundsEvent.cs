@@ -78,7 +78,7 @@ namespace SuperBattleGolfChaosMod
             // Hide and Seek leaves its cloak on the hunter to us when it ends, so it counts as ours.
             if (me.IsSmokeBombInvisibilityActive) { if (HideAndSeekEvent.On) cloakedByUs = true; visibleSince = -1f; return; }
 
-            if (visibleSince < 0f) visibleSince = cloakedByUs ? Time.time : -RecloakDelay;
+            if (visibleSince < 0f) { visibleSince = cloakedByUs ? Time.time : -RecloakDelay; cloakedByUs = false; }
             bool busy = false;
             try { busy = !(me.Movement.IsVisible && !me.Movement.IsKnockedOutOrRecovering && !me.Movement.IsRespawning) || me.AsGolfer != null && (me.AsGolfer.IsSwinging || me.AsGolfer.IsChargingSwing); } catch { }
             if (busy || Time.time - visibleSince < RecloakDelay) return;

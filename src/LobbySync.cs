@@ -293,7 +293,9 @@ namespace SuperBattleGolfChaosMod
             LobbyLink link;
             if (!LobbyLink.TryGet(out link)) return false;
             string[] parts = (link.Get(KeyEvent) ?? "").Split('|');
-            int n; if (parts.Length != 3 || !int.TryParse(parts[1], out n)) return false;
+            // A first read that finds no event yet still records the join, so the host's first
+            // event is taken as new.
+            int n; if (parts.Length != 3 || !int.TryParse(parts[1], out n)) { if (lastEventSession == null) lastEventSession = ""; return false; }
             // From the same session a message is new only if its number is higher. From another
             // session it is always taken, so a new host's count starting again at 1 isn't ignored.
             if (parts[0] == lastEventSession && n <= lastEventNumber) return false;
@@ -516,6 +518,8 @@ namespace SuperBattleGolfChaosMod
                 lastWrittenHost = null;
                 firstSeen.Clear();
                 warnedIds.Clear();
+                // The next event read is this lobby's first, noted as the join.
+                lastEventSession = null; lastEventNumber = -1;
             }
 
             // A client-only connection never hosts, even if the lobby names us owner.

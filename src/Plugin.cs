@@ -50,7 +50,7 @@ namespace SuperBattleGolfChaosMod
                 var relative = rb.linearVelocity - windForce;
                 // Drag grows with the square of speed relative to the moving air. Clamping at zero
                 // keeps a negative drag factor from accelerating the ball.
-                var k = Mathf.Max(0f, drag * relative.sqrMagnitude * Time.fixedDeltaTime);
+                var k = Mathf.Max(0f, drag * relative.magnitude * Time.fixedDeltaTime);
                 rb.linearVelocity -= relative * k;
                 // Returning false skips the game's own damping so the drag is applied only once;
                 // any exception falls back to the original method.

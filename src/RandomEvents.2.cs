@@ -193,8 +193,9 @@ namespace SuperBattleGolfChaosMod
             {
                 action();
             }
-            catch
+            catch (System.Exception e)
             {
+                Debug.LogWarning("[ChaosMod] A delayed action failed: " + e.Message);
             }
         }
 

@@ -81,7 +81,7 @@ namespace SuperBattleGolfChaosMod
                 }
 
                 // wait until the ball has come to rest, not just the start of the drop
-                if (!b.IsStationary && speed > 0.5f) continue;
+                if (!b.IsStationary && (speed > 0.5f || !b.IsGrounded)) continue;
 
                 // Marked before placement so a ball whose decoys all fail to place is not retried
                 // every frame.

@@ -156,7 +156,8 @@ namespace SuperBattleGolfChaosMod
                 return;
             }
 
-            if (state.CarrierBody != null || state.Carrier != null)
+            // Compared by reference: a destroyed carrier equals null but was still set.
+            if ((object)state.CarrierBody != null || (object)state.Carrier != null)
             {
                 // The carrier was set but is now destroyed, so there's nothing left to ride.
                 if (state.Carrier == null)

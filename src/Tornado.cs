@@ -40,6 +40,7 @@ namespace SuperBattleGolfChaosMod
         readonly List<Transform> dust = new List<Transform>();
         readonly List<Transform> clouds = new List<Transform>();
         readonly List<Transform> debris = new List<Transform>();
+        readonly List<Material> blobMats = new List<Material>();   // the dust, cloud and debris materials, freed by Clear
         static Texture2D streaks;
 
         void Update()
@@ -341,6 +342,7 @@ namespace SuperBattleGolfChaosMod
             var a = Wild.Mat(new Color(0.33f, 0.26f, 0.18f), Color.black);   // dirt
             var b = Wild.Mat(new Color(0.3f, 0.6f, 0.25f), Color.black);    // grass
             var c = Wild.Mat(new Color(0.55f, 0.38f, 0.22f), Color.black);   // wood
+            blobMats.AddRange(new[] { soft, cloudMat, a, b, c });
             for (int i = 0; i < 30; i++)
             {
                 var mat = i % 3 == 0 ? b : i % 3 == 1 ? c : a;
@@ -467,6 +469,8 @@ namespace SuperBattleGolfChaosMod
                 if (L.Mesh != null) Destroy(L.Mesh);
                 if (L.Mat != null) Destroy(L.Mat);
             }
+            foreach (var m in blobMats) if (m != null) Destroy(m);
+            blobMats.Clear();
             layers.Clear();
             dust.Clear();
             clouds.Clear();

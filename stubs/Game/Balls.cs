@@ -122,7 +122,7 @@ public class Hittable : NetworkBehaviour
         float drag = currentlySwungSwingType == SwingType.JumboBurger ? jumboBurgerGiantSwingLinearAirDragFactor
             : currentlySwungSwingType == SwingType.RocketDriver ? rocketDriverSwingLinearAirDragFactor : defaultLinearAirDragFactor;
         var relative = body.linearVelocity - windForce;
-        body.linearVelocity -= relative * Mathf.Max(0f, drag * relative.sqrMagnitude * Time.fixedDeltaTime);
+        body.linearVelocity -= relative * Mathf.Max(0f, drag * relative.magnitude * Time.fixedDeltaTime);
     }
 
     /// <summary>A golf swing: tells the ball, then sends the body along direction at the swing's hit speed, spun by sideSpin.</summary>

@@ -66,6 +66,15 @@ namespace ChaosMod.Tests
             b.OnCollisionEnter(Contact(b, Vector3.up, 3f, Match.Local.GetComponent<Collider>()));
             Near(Vector3.forward * 40f, rb.linearVelocity);
 
+            // Something that catches it and is then destroyed lets it go where it is.
+            var crate = new GameObject("Crate", typeof(Rigidbody), typeof(BoxCollider));
+            crate.transform.position = b.transform.position + Vector3.right * 5f;
+            b.OnCollisionEnter(Contact(b, Vector3.up, 3f, crate.GetComponent<BoxCollider>()));
+            var caught = b.transform.position;
+            Object.Destroy(crate);
+            Engine.Run(0.5f);
+            Assert.True(Vector3.Distance(caught, b.transform.position) < 1f);
+
             // The other golfer catches it: it rides along, not colliding with them, until the event ends.
             var carrier = Match.Other.GetComponent<Collider>();
             b.OnCollisionEnter(Contact(b, Vector3.up, 3f, carrier));
@@ -96,10 +105,10 @@ namespace ChaosMod.Tests
             }
             float plain = Drift(SwingType.None), rocket = Drift(SwingType.RocketDriver);
             Assert.True(plain > 0f && rocket != plain);
-            // Twice the wind against a drag that grows with the square of the speed: eight times the drift.
+            // Twice the wind against a drag that grows with the square of the speed: four times the drift.
             World.StartEvent("Featherweight");
-            Assert.Equal(8f * plain, Drift(SwingType.None), 4);
-            Assert.Equal(8f * rocket, Drift(SwingType.RocketDriver), 4);
+            Assert.Equal(4f * plain, Drift(SwingType.None), 4);
+            Assert.Equal(4f * rocket, Drift(SwingType.RocketDriver), 4);
             // Perfect Aim takes the wind away first, and Featherweight leaves a windless step alone.
             World.StartEvent("PerfectAim");
             Assert.Equal(0f, Drift(SwingType.None));

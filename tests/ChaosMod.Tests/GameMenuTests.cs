@@ -74,6 +74,7 @@ namespace ChaosMod.Tests
                 Assert.Equal("4x", size.label.text);
                 Assert.Equal(1, gifting.value);
                 Assert.False(Pair(content, "Tornado", "Off").interactable);
+                Assert.False(size.Slider.interactable);   // the host's fixed size is on, yet only the host drags it
 
                 size.Slider.value = 9f;
                 gifting.Dropdown.value = 1;
@@ -91,6 +92,20 @@ namespace ChaosMod.Tests
                 BEosLobby.CurrentUserId = Match.HostUser;
                 LobbySync.RefreshNow();
             }
+        }
+
+        [Fact]
+        public void MatchSetupRulesWithNoHeadingAboveStillGetEveryBox()
+        {
+            World.Host();
+            var box = Match.Menu.matchSetupMenu.rulesTab.swingPower.transform.parent.parent;
+            var gap = new GameObject("Gap");
+            gap.transform.SetParent(box.parent, false);
+            gap.transform.SetSiblingIndex(box.GetSiblingIndex());
+            var content = OpenRules();
+            Assert.Null(content.Find("Chaos Mod Header"));
+            Assert.Equal(12, content.Cast<Transform>().Count(t => t.name.StartsWith("Chaos Mod Rules")));
+            Assert.Equal(15 + RandomEvents.All.Count, content.GetComponentInChildren<ChaosRulesBinder>().Rows.Count);
         }
 
         [Fact]

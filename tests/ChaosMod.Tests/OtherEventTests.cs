@@ -74,6 +74,13 @@ namespace ChaosMod.Tests
             Assert.Equal(new[] { "0", "0" }, Potato());
             Assert.False(World.Logged("Hot Potato blew up"));
             Assert.False(Match.Local.AsGolfer.IsEliminated);
+
+            // In the next round the guest's old throw, still in the lobby, launches nothing.
+            Engine.Step();                // back on the first hole
+            PickNext(Match.Other);
+            World.StartEvent("HotPotato");
+            Engine.Run(2f);
+            Assert.Equal(new[] { "1", Match.GuestGuid.ToString() }, Potato());
         }
 
         [Fact]

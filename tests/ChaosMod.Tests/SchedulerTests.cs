@@ -168,16 +168,26 @@ namespace ChaosMod.Tests
             {
                 BecomeClient();
                 Assert.Equal(LobbySync.Role.ClientHostModded, LobbySync.CurrentRole);
-                // The first message a joiner sees is only noted (or is an unknown id).
-                send("1|NoSuchEvent");
+                // A joiner that finds no event yet takes the host's first one.
                 Engine.Step();
-                send("2|Error>Huh");
+                send("1|Error>Huh");
                 Engine.Step();
                 Assert.True(RandomEvents.IsRunning(RandomEvents.Error));
                 Assert.True(HuhEvent.On);
-                send("3|Tipsy");
+                send("2|Tipsy");
                 Engine.Step();
                 Assert.True(TipsyEvent.On);
+            }
+            finally { BackToHost(); }
+
+            // One who joins after the host sent an event only notes it.
+            World.Host();
+            send("1|LowGravity");
+            try
+            {
+                BecomeClient();
+                Engine.Step();
+                Assert.False(RandomEvents.IsRunning(RandomEvents.Find("LowGravity")));
             }
             finally { BackToHost(); }
         }

@@ -34,9 +34,9 @@ namespace SuperBattleGolfChaosMod.UI.MatchSetup
                 bool active = ActiveWhen == null || ActiveWhen();
                 SetAlpha(Slider.label, active ? 1f : FadedAlpha);
                 SetAlpha(Label, active ? 1f : FadedAlpha);
-                // An inactive slider cannot be dragged even for the host, since it has no effect
-                // then.
-                Slider.Slider.interactable = active;
+                // Only someone who can edit drags it, and an inactive slider not even the host,
+                // since it has no effect then.
+                Slider.Slider.interactable = active && canEdit;
             }
         }
     }

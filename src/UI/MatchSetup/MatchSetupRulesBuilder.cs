@@ -87,7 +87,7 @@ namespace SuperBattleGolfChaosMod.UI.MatchSetup
                 boxes = new List<GameObject>();
                 count = 0;
                 summaryLines = 0;
-                GameObject subHeaderSource = above != null ? above.gameObject : null;
+                GameObject subHeaderSource = above != null && above.GetComponent<TMPro.TMP_Text>() != null ? above.gameObject : null;
                 foreach (IMatchSetupRows provider in Providers)
                 {
                     SectionHeading subHeading = provider as SectionHeading;
