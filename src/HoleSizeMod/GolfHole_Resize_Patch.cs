@@ -95,16 +95,16 @@ namespace HoleSizeMod
             }
         }
 
-        private static void Apply(GolfHole __instance, bool enabled, float scale, bool fromHost)
+        private static void Apply(GolfHole hole, bool enabled, float scale, bool fromHost)
         {
-            bool walkingEarly = SuperBattleGolfChaosMod.WanderingHole.EffectiveOn;
+            bool wandering = SuperBattleGolfChaosMod.WanderingHole.EffectiveOn;
 
             // Not enabled -> normal size.
             if (!enabled)
                 scale = 1f;
 
             // The wandering hole keeps the holes it moves at most MaxHoleScale wide.
-            if (walkingEarly && !fromHost)
+            if (wandering && !fromHost)
                 scale = Mathf.Min(scale, SuperBattleGolfChaosMod.WanderingHole.MaxHoleScale);
 
             Plugin.CurrentHoleScale = scale;
@@ -112,15 +112,15 @@ namespace HoleSizeMod
 
             // A normal-size hole with the wandering hole off needs no new geometry; the size is
             // still shared so joining players get 1x.
-            if (!walkingEarly && Mathf.Abs(scale - 1f) < 0.001f)
+            if (!wandering && Mathf.Abs(scale - 1f) < 0.001f)
             {
                 if (!fromHost)
-                    ShareFinal(__instance, scale);
+                    ShareFinal(hole, scale);
 
                 return;
             }
 
-            Collider pitCollider = __instance.Collider;
+            Collider pitCollider = hole.Collider;
             if (pitCollider == null) return;
 
             Transform holeT = pitCollider.transform;
@@ -150,7 +150,7 @@ namespace HoleSizeMod
                 }
             }
 
-            List<TriggerSnapshot> triggers = SnapshotTriggers(__instance, holeT);
+            List<TriggerSnapshot> triggers = SnapshotTriggers(hole, holeT);
             LogTriggers("before", triggers);
 
             // All sizes are measured before the transform changes, because the scale below alters
@@ -172,12 +172,10 @@ namespace HoleSizeMod
 
             CupShape colliderCup = CupShape.Read(mc != null ? mc.sharedMesh : null, unitMeshRadius, "collider") ?? visualCup;
 
-            float geometricScale = scale;
-
             // How wide can we go before our rim meets the game's green?
             float[] greenDist = GreenShape.Measure(holeT.position, out int greenLayer);
-            float openingScale = visualCup.OpeningRadius * origUniform;
-            float maxScale = GreenShape.MaxScaleFor(greenDist, openingScale, holePixelWorld);
+            float openingAt1x = visualCup.OpeningRadius * origUniform;
+            float maxScale = GreenShape.MaxScaleFor(greenDist, openingAt1x, holePixelWorld);
 
             // Only worried about the big hole
             if (!fromHost && !Plugin.IsBallSized(scale) && scale > maxScale)
@@ -192,7 +190,7 @@ namespace HoleSizeMod
             // Shares the capped size, before the ball-size conversion below, so clients read the
             // same size setting and work out the ball fit themselves.
             if (!fromHost)
-                ShareFinal(__instance, scale);
+                ShareFinal(hole, scale);
 
             // Ball sized: fit the pit just around the ball.
             if (Plugin.IsBallSized(scale))
@@ -267,7 +265,7 @@ namespace HoleSizeMod
 
             HoleState state = new HoleState
             {
-                Hole = __instance,
+                Hole = hole,
                 HoleT = holeT,
                 VisualCup = visualCup,
                 ColliderCup = colliderCup,
@@ -287,7 +285,7 @@ namespace HoleSizeMod
                 state.GrassRoutine = Plugin.Instance.StartCoroutine(GrassClearer.ClearAroundHole(holeT.position, geometricOpening * lipMultiplier, state.Grass));
             }
 
-            States[__instance] = state;
+            States[hole] = state;
 
             if (!Mathf.Approximately(scale, 1f))
             {
@@ -348,7 +346,7 @@ namespace HoleSizeMod
                 target.z
             );
 
-            // Named fixedChildren, but these are the children that move with the hole; their world
+            // These are the children that stay where they are; their world
             // pose is saved so they can be put back after the parent moves.
             List<KeyValuePair<Transform, Pose>> fixedChildren = new List<KeyValuePair<Transform, Pose>>();
             Transform flag = null;
@@ -365,9 +363,9 @@ namespace HoleSizeMod
 
                 // Triggers, backup colliders, fade and beam objects and the flag branch stay out
                 // of the list and travel with the hole.
-                bool fixed_ = name == "Trigger" || name == "Backup colliders" || name.Contains("fade") || name.Contains("Beam") || (flag != null && (child == flag || flag.IsChildOf(child)));
+                bool travelsWithHole = name == "Trigger" || name == "Backup colliders" || name.Contains("fade") || name.Contains("Beam") || (flag != null && (child == flag || flag.IsChildOf(child)));
 
-                if (!fixed_)
+                if (!travelsWithHole)
                     fixedChildren.Add(new KeyValuePair<Transform, Pose>(child, new Pose(child.position, child.rotation)));
             }
 
@@ -586,7 +584,7 @@ namespace HoleSizeMod
             }
         }
 
-        private static void FixBackupColliders(Transform holeT, float pitWorldRadius)
+        private static void FixBackupColliders(Transform holeT, float openingRadius)
         {
             Transform bc = holeT.Find("Backup colliders");
             if (bc == null) return;
@@ -610,8 +608,8 @@ namespace HoleSizeMod
 
                 // Each wall, 0.5 m thick, has its centre 0.25 m outside the radius, so its inner
                 // face is right at the radius; it runs the radius plus 0.5 m to each side.
-                float keep = pitWorldRadius + 0.25f;
-                float length = (pitWorldRadius + 0.5f) * 2f;
+                float keep = openingRadius + 0.25f;
+                float length = (openingRadius + 0.5f) * 2f;
 
                 Vector3 newCenter = new Vector3(holeLocal.x, col.center.y, holeLocal.z);
                 Vector3 newSize = col.size;
@@ -884,9 +882,7 @@ namespace HoleSizeMod
                 }
             }
 
-            float localYAtTopY = holeT.InverseTransformPoint(new Vector3(world.x, groundWorldY + heightOffsetWorld, world.z)).y;
-
-            return localYAtTopY;
+            return holeT.InverseTransformPoint(new Vector3(world.x, groundWorldY + heightOffsetWorld, world.z)).y;
         }
 
         private static void AddFacing(List<int> tris, Vector3[] v, int a, int b, int c)
