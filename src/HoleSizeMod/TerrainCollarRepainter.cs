@@ -115,7 +115,7 @@ namespace HoleSizeMod
 
             // The rim is 15% of the radius but at least one texel wide, for example 1.8 texels for
             // a radius of 12.
-            float features = Mathf.Max(1f, newRadiusTexels * 0.15f);
+            float rimTexels = Mathf.Max(1f, newRadiusTexels * 0.15f);
 
             for (int z = 0; z < regionHeight; z++)
             {
@@ -129,7 +129,7 @@ namespace HoleSizeMod
                     float dist = Mathf.Sqrt(dx * dx + dz * dz);
 
                     // Corners of the square region beyond the rim keep the values that were read.
-                    if (dist > newRadiusTexels + features)
+                    if (dist > newRadiusTexels + rimTexels)
                     {
                         continue;
                     }
@@ -138,7 +138,7 @@ namespace HoleSizeMod
                     // edge of the rim.
                     float trampledStrength = dist <= newRadiusTexels
                         ? 1f
-                        : 1f - Mathf.InverseLerp(newRadiusTexels, newRadiusTexels + features, dist);
+                        : 1f - Mathf.InverseLerp(newRadiusTexels, newRadiusTexels + rimTexels, dist);
 
                     for (int l = 0; l < layerCount; l++)
                     {
