@@ -207,26 +207,26 @@ namespace SuperBattleGolfChaosMod
                 p.y = groundY;
                 if (Mathf.Abs(groundY - startY) > 3f) continue;
                 // The ground all around the rim has to be level with the spot and on the green.
-                bool top = OnGreen(state, p);
+                bool fits = OnGreen(state, p);
                 // Twelve samples, every 30°, around the rim must be within 0.45 m of the centre
                 // height and on the green, so the cup never sits on a slope edge or overhangs.
-                for (int i = 0; top && i < 12; i++)
+                for (int i = 0; fits && i < 12; i++)
                 {
                     float a = i * Mathf.PI * 2f / 12f;
                     Vector3 ringP = new Vector3(p.x + Mathf.Cos(a) * rim, 0f, p.z + Mathf.Sin(a) * rim);
                     float ringY = HoleSizeMod.GolfHole_Resize_Patch.GroundHeightAt(ringP, float.NaN);
-                    if (float.IsNaN(ringY) || Mathf.Abs(ringY - groundY) > 0.45f) top = false;
-                    else if (!OnGreen(state, ringP)) top = false;
+                    if (float.IsNaN(ringY) || Mathf.Abs(ringY - groundY) > 0.45f) fits = false;
+                    else if (!OnGreen(state, ringP)) fits = false;
                 }
                 foreach (Vector3 b in balls)
                 {
                     if (new Vector2(b.x - p.x, b.z - p.z).magnitude < ballClear)
                     {
-                        top = false;
+                        fits = false;
                         break;
                     }
                 }
-                if (!top) continue;
+                if (!fits) continue;
                 // A capsule the width of the rim, from 0.3 m to 2 m above the spot.
                 if (IsBlocked(state, p, rim)) continue;   // don't push into colliders
                 spot = p;
