@@ -140,10 +140,10 @@ namespace SuperBattleGolfChaosMod
                     int holeIndex = Mathf.Max(0, CourseManager.CurrentHoleCourseIndex);
                     // The remainder goes to the earlier thirds. For 7 holes lowEnd is 3 and
                     // moderateEnd is 5, so indices 0-2 are Low, 3-4 Moderate and 5-6 High.
-                    int first = holeCount / 3;
+                    int third = holeCount / 3;
                     int remainder = holeCount % 3;
-                    int lowEnd = first + (remainder > 0 ? 1 : 0);
-                    int moderateEnd = lowEnd + first + (remainder > 1 ? 1 : 0);
+                    int lowEnd = third + (remainder > 0 ? 1 : 0);
+                    int moderateEnd = lowEnd + third + (remainder > 1 ? 1 : 0);
                     type = holeIndex < lowEnd ? WindManager.WindType.Low
                         : holeIndex >= moderateEnd ? WindManager.WindType.High
                         : WindManager.WindType.Moderate;
