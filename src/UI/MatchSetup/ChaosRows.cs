@@ -33,7 +33,7 @@ namespace SuperBattleGolfChaosMod.UI.MatchSetup
             // Its time-between-changes slider, faded until Changing Winds is On
             rows.AddSlider("Wind Change Time",
                 "How many seconds between wind changes when Changing Winds is On.",
-                1f, 5f, 1f,
+                ChangingWinds.MinInterval, ChangingWinds.MaxInterval, 1f,
                 v => Mathf.RoundToInt(v) + "s",
                 () => ChangingWinds.Interval.Value,
                 v => ChangingWinds.Interval.Value = Mathf.RoundToInt(v),
@@ -53,7 +53,7 @@ namespace SuperBattleGolfChaosMod.UI.MatchSetup
                 () => LobbySync.EffectiveSpawnAdvantage);
 
             rows.AddSlider("Spawn Items", "How many items each player starts a map with.",
-                1f, 3f, 1f,
+                SpawnAdvantage.MinItems, SpawnAdvantage.MaxItems, 1f,
                 v => Mathf.RoundToInt(v).ToString(),
                 () => SpawnAdvantage.ItemCount.Value,
                 v => SpawnAdvantage.ItemCount.Value = Mathf.RoundToInt(v),
@@ -73,7 +73,7 @@ namespace SuperBattleGolfChaosMod.UI.MatchSetup
                 () => LobbySync.EffectiveItemGifting);
 
             rows.AddSlider("Gift Every", "How many seconds between gifts.",
-                1f, 15f, 1f,
+                ItemGifting.MinInterval, ItemGifting.MaxInterval, 1f,
                 v => Mathf.RoundToInt(v) + "s",
                 () => ItemGifting.Interval.Value,
                 v => ItemGifting.Interval.Value = Mathf.RoundToInt(v),
@@ -92,14 +92,14 @@ namespace SuperBattleGolfChaosMod.UI.MatchSetup
                 v => WanderingHole.Enabled.Value = v,
                 () => LobbySync.EffectiveWandering);
             rows.AddSlider("Wander Radius", "How far from its starting spot the hole can wander.",
-                3f, 15f, 1f,
+                WanderingHole.MinRadius, WanderingHole.MaxRadius, 1f,
                 v => Mathf.RoundToInt(v) + "m",
                 () => WanderingHole.Radius.Value,
                 v => WanderingHole.Radius.Value = Mathf.RoundToInt(v),
                 () => LobbySync.EffectiveWanderRadius,
                 () => LobbySync.EffectiveWandering);
             rows.AddSlider("Hop Every", "How many seconds between hops.",
-                5f, 30f, 1f,
+                WanderingHole.MinInterval, WanderingHole.MaxInterval, 1f,
                 v => Mathf.RoundToInt(v) + "s",
                 () => WanderingHole.Interval.Value,
                 v => WanderingHole.Interval.Value = Mathf.RoundToInt(v),

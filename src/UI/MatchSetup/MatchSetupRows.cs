@@ -51,7 +51,7 @@ namespace SuperBattleGolfChaosMod.UI.MatchSetup
             rows.AddSlider("Hole Size", "How big the holes are. 1x is normal size, 0.5x is half size, " +
                                         "up to 15x. All the way left is Ball sized: barely wider than the ball. " +
                                         "Applies from the next hole.",
-                0.25f, 15f, 0.25f,
+                HoleSizeMod.Plugin.MinScale, HoleSizeMod.Plugin.MaxScale, 0.25f,
                 v => HoleSizeMod.Plugin.Describe(v, "0.##"),
                 () => HoleSizeMod.Plugin.HoleScale.Value,
                 v => HoleSizeMod.Plugin.HoleScale.Value = v,

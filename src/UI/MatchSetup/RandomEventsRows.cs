@@ -17,7 +17,7 @@ namespace SuperBattleGolfChaosMod.UI.MatchSetup
                     " on below. Each lasts 30 seconds, so short timers can" +
                     " have several different events at once (the same one never stacks). Every" +
                     " player needs Chaos Mod for these.",
-                10f, 60f, 1f,
+                RandomEvents.MinInterval, RandomEvents.MaxInterval, 1f,
                 v => Mathf.RoundToInt(v) + "s",
                 () => RandomEvents.Interval.Value,
                 v => RandomEvents.Interval.Value = Mathf.RoundToInt(v),

@@ -40,7 +40,7 @@ namespace SuperBattleGolfChaosMod.UI.Sections
                 // choice.
                 GUI.enabled = picked == (int)ChangingWinds.WindMode.On;
                 GUILayout.Space(6);
-                float rawInterval = MenuStyles.Slider("Change every", ChangingWinds.Interval.Value, 1f, 5f, 1f,
+                float rawInterval = MenuStyles.Slider("Change every", ChangingWinds.Interval.Value, ChangingWinds.MinInterval, ChangingWinds.MaxInterval, 1f,
                     v => Mathf.RoundToInt(v) + "s", "1s", "5s");
                 // Rounding keeps the saved value a whole number of seconds, for example 2.6
                 // becomes 3.

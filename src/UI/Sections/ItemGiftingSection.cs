@@ -19,7 +19,7 @@ namespace SuperBattleGolfChaosMod.UI.Sections
                 // Only the slider is disabled, so the switch itself stays clickable.
                 GUI.enabled = enabled;
                 GUILayout.Space(6);
-                float raw = MenuStyles.Slider("Gift every", ItemGifting.Interval.Value, 1f, 15f, 1f,
+                float raw = MenuStyles.Slider("Gift every", ItemGifting.Interval.Value, ItemGifting.MinInterval, ItemGifting.MaxInterval, 1f,
                     v => Mathf.RoundToInt(v) + "s", "1s", "15s");
                 // Whole seconds from 1 to 15. A drag to 7.4 stores 7.
                 int interval = Mathf.RoundToInt(raw);

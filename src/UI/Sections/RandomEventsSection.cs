@@ -12,7 +12,7 @@ namespace SuperBattleGolfChaosMod.UI.Sections
             if (LobbySync.CanEditGameplaySettings)
             {
                 // Whole seconds from 10 to 60 between event starts.
-                float raw = MenuStyles.Slider("Event every", RandomEvents.Interval.Value, 10f, 60f, 1f,
+                float raw = MenuStyles.Slider("Event every", RandomEvents.Interval.Value, RandomEvents.MinInterval, RandomEvents.MaxInterval, 1f,
                     v => Mathf.RoundToInt(v) + "s", "10s", "60s");
                 int interval = Mathf.RoundToInt(raw);
                 if (interval != RandomEvents.Interval.Value)

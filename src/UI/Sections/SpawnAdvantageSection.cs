@@ -19,7 +19,7 @@ namespace SuperBattleGolfChaosMod.UI.Sections
                 // The item slider is greyed out while the feature is off, but its value is kept.
                 GUI.enabled = enabled;
                 GUILayout.Space(6);
-                float raw = MenuStyles.Slider("Items", SpawnAdvantage.ItemCount.Value, 1f, 3f, 1f,
+                float raw = MenuStyles.Slider("Items", SpawnAdvantage.ItemCount.Value, SpawnAdvantage.MinItems, SpawnAdvantage.MaxItems, 1f,
                     v => Mathf.RoundToInt(v).ToString(), "1", "3");
                 // The slider returns a float, and rounding it to 1, 2 or 3 avoids saving
                 // fractional counts.

@@ -24,7 +24,7 @@ namespace SuperBattleGolfChaosMod.UI.Sections
                 GUI.enabled = enabled;
                 GUILayout.Space(6);
                 float rawRadius = MenuStyles.Slider("Radius", WanderingHole.Radius.Value,
-                    3f, 15f, 1f,
+                    WanderingHole.MinRadius, WanderingHole.MaxRadius, 1f,
                     v => Mathf.RoundToInt(v) + "m",
                     "3m", "15m");
                 // Rounded to whole metres, from 3 to 15.
@@ -32,7 +32,7 @@ namespace SuperBattleGolfChaosMod.UI.Sections
                 if (radius != WanderingHole.Radius.Value) WanderingHole.Radius.Value = radius;
                 GUILayout.Space(6);
                 float rawInterval = MenuStyles.Slider("Hop every", WanderingHole.Interval.Value,
-                    5f, 30f, 1f,
+                    WanderingHole.MinInterval, WanderingHole.MaxInterval, 1f,
                     v => Mathf.RoundToInt(v) + "s",
                     "5s", "30s");
                 // Rounded to whole seconds, from 5 to 30.
