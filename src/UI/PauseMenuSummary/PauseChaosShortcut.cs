@@ -26,29 +26,29 @@ namespace SuperBattleGolfChaosMod.UI.PauseMenuSummary
 
                 // The new button is a copy of the Match setup button, found by the method it
                 // calls rather than by its label, and placed right after it.
-                Button translucent = null;
+                Button matchSetupButton = null;
 
                 foreach (Button button in menu.menuButtonContainer.GetComponentsInChildren<Button>(true))
                 {
                     // Only listeners set in the editor are checked, matched by method name.
                     for (int i = 0; i < button.onClick.GetPersistentEventCount(); i++)
                         if (button.onClick.GetPersistentMethodName(i) == "OpenMatchSetup")
-                            translucent = button;
+                            matchSetupButton = button;
 
-                    if (translucent != null)
+                    if (matchSetupButton != null)
                         break;
                 }
 
-                if (translucent == null)
+                if (matchSetupButton == null)
                 {
                     Debug.LogWarning("[ChaosMod] Couldn't find the Match setup button for the shortcut.");
                     return;
                 }
 
                 // Passing false keeps the copy's local layout values under the same parent.
-                GameObject clone = UnityEngine.Object.Instantiate(translucent.gameObject, translucent.transform.parent, false);
+                GameObject clone = UnityEngine.Object.Instantiate(matchSetupButton.gameObject, matchSetupButton.transform.parent, false);
                 clone.name = ButtonName;
-                clone.transform.SetSiblingIndex(translucent.transform.GetSiblingIndex() + 1);
+                clone.transform.SetSiblingIndex(matchSetupButton.transform.GetSiblingIndex() + 1);
 
                 // The copied LocalizeStringEvent would overwrite the text set below.
                 foreach (Component c in clone.GetComponentsInChildren<Component>(true))
