@@ -25,9 +25,9 @@ namespace SuperBattleGolfChaosMod.UI.MatchSetup
                 if (Dropdown.value != desired) Dropdown.valueWithoutNotify = desired;
 
                 // Faded while it's off: it has no effect then.
-                float on = shown ? 1f : FadedAlpha;
-                SetAlpha(Dropdown.captionText, on);
-                SetAlpha(Label, on);
+                float alpha = shown ? 1f : FadedAlpha;
+                SetAlpha(Dropdown.captionText, alpha);
+                SetAlpha(Label, alpha);
             }
         }
     }
