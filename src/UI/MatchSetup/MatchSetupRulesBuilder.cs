@@ -45,30 +45,30 @@ namespace SuperBattleGolfChaosMod.UI.MatchSetup
                 // The code relies on a fixed nesting: slider row, then row container, then box,
                 // then card content. A different hierarchy will make these lookups land on the
                 // wrong objects.
-                Transform sliderSpacer = rules.swingPower.transform.parent;
-                Transform dropdownSpacer = sliderSpacer.parent;
-                Transform cardContent = dropdownSpacer.parent;
+                Transform templateContainer = rules.swingPower.transform.parent;
+                Transform templateBox = templateContainer.parent;
+                Transform cardContent = templateBox.parent;
                 // Inject can run more than once for the same card. An existing section by this
                 // name means the rows were already added, so nothing is added twice.
                 if (cardContent.Find(SectionName) != null)
                     return;
 
                 // Put our section after the card's last non-spacer child.
-                int max = cardContent.childCount;
+                int insertAt = cardContent.childCount;
                 // Trailing spacers and inactive children are skipped, so new boxes and headings go
-                // right after the last visible section rather than after its trailing spacer. max
+                // right after the last visible section rather than after its trailing spacer. insertAt
                 // is then bumped for each inserted object so they stay in provider order.
-                while (max > 0 && IsSpacer(cardContent.GetChild(max - 1)))
-                    max--;
+                while (insertAt > 0 && IsSpacer(cardContent.GetChild(insertAt - 1)))
+                    insertAt--;
                 // Sibling index of the box that holds the swing power slider. The child just above
                 // it is taken as the heading to clone.
-                int after = dropdownSpacer.GetSiblingIndex();
+                int after = templateBox.GetSiblingIndex();
 
                 Transform above = after > 0 ? cardContent.GetChild(after - 1) : null;
                 MatchSetupRulesBuilder builder;
                 List<GameObject> boxes;
                 int count;
-                int summaryLines;
+                int rowCount;
                 if (above != null && above.GetComponent<TMPro.TMP_Text>() != null)
                 {
                     // Clone the heading above the rules box, recoloured.
@@ -78,7 +78,7 @@ namespace SuperBattleGolfChaosMod.UI.MatchSetup
                     StripLocalization(header);
                     header.GetComponent<TMPro.TMP_Text>().text = "<u>Chaos Mod</u>";
                     header.GetComponent<TMPro.TMP_Text>().color = ChaosPurple;
-                    header.transform.SetSiblingIndex(max++);
+                    header.transform.SetSiblingIndex(insertAt++);
                 }
 
                 // One rules box per provider; section headings become
@@ -86,7 +86,7 @@ namespace SuperBattleGolfChaosMod.UI.MatchSetup
                 builder = null;
                 boxes = new List<GameObject>();
                 count = 0;
-                summaryLines = 0;
+                rowCount = 0;
                 GameObject subHeaderSource = above != null && above.GetComponent<TMPro.TMP_Text>() != null ? above.gameObject : null;
                 foreach (IMatchSetupRows provider in Providers)
                 {
@@ -103,20 +103,20 @@ namespace SuperBattleGolfChaosMod.UI.MatchSetup
                         StripLocalization(subHeader);
                         subHeader.GetComponent<TMPro.TMP_Text>().text = subHeading.Title;
                         subHeader.GetComponent<TMPro.TMP_Text>().color = ChaosPurple;
-                        subHeader.transform.SetSiblingIndex(max++);
+                        subHeader.transform.SetSiblingIndex(insertAt++);
                         continue;
                     }
 
                     GameObject box = Object.Instantiate(
-                        dropdownSpacer.gameObject, cardContent, false);
+                        templateBox.gameObject, cardContent, false);
                     box.name = count == 0 ? SectionName : (SectionName + " " + (count + 1));
                     box.SetActive(true);
-                    box.transform.SetSiblingIndex(max++);
+                    box.transform.SetSiblingIndex(insertAt++);
 
                     // The box clone keeps the template's child order. So the row container sits at
                     // the same index as the original one, and it is emptied before our rows are
                     // added.
-                    Transform container = box.transform.GetChild(sliderSpacer.GetSiblingIndex());
+                    Transform container = box.transform.GetChild(templateContainer.GetSiblingIndex());
                     // The loop runs backwards and destroys immediately so that childCount and the
                     // indexes are correct while it runs. The later childCount tally then counts
                     // only our rows.
@@ -144,8 +144,8 @@ namespace SuperBattleGolfChaosMod.UI.MatchSetup
                     {
                         Debug.LogWarning("[ChaosMod] " + provider.GetType().Name + " rows failed: " + e.Message);
                     }
-                    builder.FixHeight(sliderSpacer);
-                    summaryLines += container.childCount;
+                    builder.FixHeight(templateContainer);
+                    rowCount += container.childCount;
                     count++;
                 }
 
@@ -176,7 +176,7 @@ namespace SuperBattleGolfChaosMod.UI.MatchSetup
                 catch { }
 
                 Debug.Log("[ChaosMod] Added Chaos Mod section to Match Setup > Rules ("
-                    + count + " boxes, " + summaryLines + " rows).");
+                    + count + " boxes, " + rowCount + " rows).");
             }
             catch (System.Exception e)
             {
