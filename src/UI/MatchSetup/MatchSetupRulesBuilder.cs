@@ -664,8 +664,7 @@ namespace SuperBattleGolfChaosMod.UI.MatchSetup
                 if (le.preferredHeight > 0f) le.preferredHeight = total;
                 if (le.minHeight > 0f) le.minHeight = total;
             }
-            RectTransform rt = (RectTransform)container;
-            rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, total);
+            ((RectTransform)container).SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, total);
             // The rebuild is marked on the card content, two levels up, so sibling boxes move to
             // fit the new height.
             LayoutRebuilder.MarkLayoutForRebuild((RectTransform)container.parent.parent);
