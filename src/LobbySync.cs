@@ -464,7 +464,7 @@ namespace SuperBattleGolfChaosMod
             // returned, so callers must not use scale then.
             if (!float.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out scale)) return false;
             // Sanity clamp like every other cross-client scale.
-            scale = Mathf.Clamp(scale, 0.25f, 15f);
+            scale = Mathf.Clamp(scale, HoleSizeMod.Plugin.MinScale, HoleSizeMod.Plugin.MaxScale);
             return true;
         }
 
@@ -596,27 +596,27 @@ namespace SuperBattleGolfChaosMod
                     // last. A bad wind interval resets to 3, a bad wind mode to 0, and the on/off
                     // flags to false.
                     string[] events = (link.Get(KeyEventSettings) ?? "").Split('|');
-                    if (events.Length == 2 && int.TryParse(events[0], out int interval)) hostEventInterval = Mathf.Clamp(interval, 10, 60);
+                    if (events.Length == 2 && int.TryParse(events[0], out int interval)) hostEventInterval = Mathf.Clamp(interval, RandomEvents.MinInterval, RandomEvents.MaxInterval);
                     hostEvents.Clear();
                     // "20|" gives an empty set, so every event is off. Empty ids from doubled
                     // commas are skipped.
                     if (events.Length == 2) foreach (string id in events[1].Split(',')) if (id.Length > 0) hostEvents.Add(id);
                     string[] wander = (link.Get(KeyWanderSettings) ?? "").Split('|');
                     hostWandering = wander.Length == 3 && wander[0] == "1";
-                    if (wander.Length == 3 && int.TryParse(wander[1], out int wr)) hostWanderRadius = Mathf.Clamp(wr, 3, 15);
-                    if (wander.Length == 3 && int.TryParse(wander[2], out int wi)) hostWanderInterval = Mathf.Clamp(wi, 5, 30);
+                    if (wander.Length == 3 && int.TryParse(wander[1], out int wr)) hostWanderRadius = Mathf.Clamp(wr, WanderingHole.MinRadius, WanderingHole.MaxRadius);
+                    if (wander.Length == 3 && int.TryParse(wander[2], out int wi)) hostWanderInterval = Mathf.Clamp(wi, WanderingHole.MinInterval, WanderingHole.MaxInterval);
                     string[] gift = (link.Get(KeyGift) ?? "").Split('|');
                     hostItemGifting = gift.Length == 2 && gift[0] == "1";
-                    if (gift.Length == 2 && int.TryParse(gift[1], out int g2n)) hostGiftInterval = Mathf.Clamp(g2n, 1, 15);
+                    if (gift.Length == 2 && int.TryParse(gift[1], out int g2n)) hostGiftInterval = Mathf.Clamp(g2n, ItemGifting.MinInterval, ItemGifting.MaxInterval);
                     string[] spawn = (link.Get(KeySpawn) ?? "").Split('|');
                     hostSpawnAdvantage = spawn.Length == 2 && spawn[0] == "1";
                     // Each host value is clamped to its allowed range, e.g. spawn items to 1..3
                     // and gift interval to 1..15.
-                    if (spawn.Length == 2 && int.TryParse(spawn[1], out int sn)) hostSpawnItems = Mathf.Clamp(sn, 1, 3);
-                    hostWindInterval = int.TryParse(link.Get(KeyWindInterval), out int interval2) ? Mathf.Clamp(interval2, 1, 5) : 3;
+                    if (spawn.Length == 2 && int.TryParse(spawn[1], out int sn)) hostSpawnItems = Mathf.Clamp(sn, SpawnAdvantage.MinItems, SpawnAdvantage.MaxItems);
+                    hostWindInterval = int.TryParse(link.Get(KeyWindInterval), out int interval2) ? Mathf.Clamp(interval2, ChangingWinds.MinInterval, ChangingWinds.MaxInterval) : 3;
                     if (float.TryParse(link.Get(KeyScale), NumberStyles.Float, CultureInfo.InvariantCulture, out float scale))
                     {
-                        hostHoleScale = Mathf.Clamp(scale, 0.25f, 15f);
+                        hostHoleScale = Mathf.Clamp(scale, HoleSizeMod.Plugin.MinScale, HoleSizeMod.Plugin.MaxScale);
                     }
                 }
                 if (next != CurrentRole)
