@@ -524,10 +524,10 @@ namespace SuperBattleGolfChaosMod
 
             // A client-only connection never hosts, even if the lobby names us owner.
             // A running server always hosts.
-            bool dampJoined = Mirror.NetworkClient.active && !Mirror.NetworkServer.active;
+            bool clientOnly = Mirror.NetworkClient.active && !Mirror.NetworkServer.active;
             // A running server always hosts. An owner with only a client connection never does,
             // e.g. after ownership of the lobby passed to a joined player.
-            bool iAmHost = Mirror.NetworkServer.active || (link.IAmOwner && !dampJoined);
+            bool iAmHost = Mirror.NetworkServer.active || (link.IAmOwner && !clientOnly);
 
             // Announce ourselves on every poll: members can join any time
             // during the match.
@@ -607,13 +607,13 @@ namespace SuperBattleGolfChaosMod
                     if (wander.Length == 3 && int.TryParse(wander[2], out int wi)) hostWanderInterval = Mathf.Clamp(wi, WanderingHole.MinInterval, WanderingHole.MaxInterval);
                     string[] gift = (link.Get(KeyGift) ?? "").Split('|');
                     hostItemGifting = gift.Length == 2 && gift[0] == "1";
-                    if (gift.Length == 2 && int.TryParse(gift[1], out int g2n)) hostGiftInterval = Mathf.Clamp(g2n, ItemGifting.MinInterval, ItemGifting.MaxInterval);
+                    if (gift.Length == 2 && int.TryParse(gift[1], out int gi)) hostGiftInterval = Mathf.Clamp(gi, ItemGifting.MinInterval, ItemGifting.MaxInterval);
                     string[] spawn = (link.Get(KeySpawn) ?? "").Split('|');
                     hostSpawnAdvantage = spawn.Length == 2 && spawn[0] == "1";
                     // Each host value is clamped to its allowed range, e.g. spawn items to 1..3
                     // and gift interval to 1..15.
                     if (spawn.Length == 2 && int.TryParse(spawn[1], out int sn)) hostSpawnItems = Mathf.Clamp(sn, SpawnAdvantage.MinItems, SpawnAdvantage.MaxItems);
-                    hostWindInterval = int.TryParse(link.Get(KeyWindInterval), out int interval2) ? Mathf.Clamp(interval2, ChangingWinds.MinInterval, ChangingWinds.MaxInterval) : 3;
+                    hostWindInterval = int.TryParse(link.Get(KeyWindInterval), out int windInterval) ? Mathf.Clamp(windInterval, ChangingWinds.MinInterval, ChangingWinds.MaxInterval) : 3;
                     if (float.TryParse(link.Get(KeyScale), NumberStyles.Float, CultureInfo.InvariantCulture, out float scale))
                     {
                         hostHoleScale = Mathf.Clamp(scale, HoleSizeMod.Plugin.MinScale, HoleSizeMod.Plugin.MaxScale);
