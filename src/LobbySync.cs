@@ -105,7 +105,7 @@ namespace SuperBattleGolfChaosMod
                 {
                     case Role.ClientHostModded: return hostWindMode;
                     case Role.ClientHostVanilla: return ChangingWinds.WindMode.Off;
-                    default: return (ChangingWinds.WindMode)(ChangingWinds.Mode != null ? (int)ChangingWinds.Mode.Value : 0);
+                    default: return ChangingWinds.Mode != null ? ChangingWinds.Mode.Value : ChangingWinds.WindMode.Off;
                 }
             }
         }
