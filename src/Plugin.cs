@@ -98,7 +98,7 @@ namespace SuperBattleGolfChaosMod
             {
                 if (ShrinkRayEvent.On) target *= ShrinkRayEvent.Scale;
                 // Both events can run together, so the factors multiply: 0.5 * 2.5 gives 1.25.
-                if (GiantGolfersEvent.On) target *= 2.5f;
+                if (GiantGolfersEvent.On) target *= GiantGolfersEvent.Scale;
             }
             // Once Mult reaches the target nothing is written, so the game's own scale stays
             // untouched while the ray is off and the size has settled.
