@@ -256,11 +256,11 @@ namespace SuperBattleGolfChaosMod
                 {
                     // a parent that already carries the player's size is
                     // divided out of the captured base
-                    float incorrect = Mathf.Abs(parentScale - player) < 0.05f * player ? player : 1f;
-                    b = new Base { Radius = col.radius * ownScale / incorrect,
-                                   Center = col.center * ownScale / incorrect,
-                                   LocalPos = col.transform.localPosition * parentScale / incorrect,
-                                   ParentAt = incorrect };
+                    float carried = Mathf.Abs(parentScale - player) < 0.05f * player ? player : 1f;
+                    b = new Base { Radius = col.radius * ownScale / carried,
+                                   Center = col.center * ownScale / carried,
+                                   LocalPos = col.transform.localPosition * parentScale / carried,
+                                   ParentAt = carried };
                     bases[col] = b;
                 }
                 // Each call rebuilds radius and center from the captured base, so repeated size
