@@ -604,8 +604,8 @@ namespace SuperBattleGolfChaosMod
                 string sub = bannerEvent.SubtitleFor();
                 // When SubtitleFor returns something other than the plain Subtitle, the duration
                 // suffix is left off.
-                bool dice = sub != bannerEvent.Subtitle;
-                subtitleText.text = sub + (dice ? "" : "") + (bannerEvent.Timed && !dice ? " for " + Mathf.RoundToInt(Duration) + " seconds" : "");
+                bool customSubtitle = sub != bannerEvent.Subtitle;
+                subtitleText.text = sub + (bannerEvent.Timed && !customSubtitle ? " for " + Mathf.RoundToInt(Duration) + " seconds" : "");
             }
 
             if (running.Count == 0) return;
