@@ -173,7 +173,7 @@ namespace SuperBattleGolfChaosMod
                     string uid = m.Id != null ? m.Id.ToString() : "";
                     string stored = Read(m.Attributes, key);
                     ulong guid = 0;
-                    string val = stored;
+                    string value = stored;
                     if (key != MemberTagKey && stored != null)
                     {
                         // Splits on the first '~', so the value itself may contain '~'. If the
@@ -181,14 +181,14 @@ namespace SuperBattleGolfChaosMod
                         // stays 0.
                         int sep = stored.IndexOf('~');
                         if (sep > 0 && ulong.TryParse(stored.Substring(0, sep), out guid))
-                            val = stored.Substring(sep + 1);
+                            value = stored.Substring(sep + 1);
                     }
                     // The Epic member Id is a hash of the user id string, and IsMe is always false
                     // here.
                     members.Add(new Member {
                         Id = Hash(uid), PlayerGuid = guid,
                         Name = string.IsNullOrEmpty(m.DisplayName) ? "Player" : m.DisplayName,
-                        IsOwner = ownerId != null && uid == ownerId, IsMe = false, Value = val });
+                        IsOwner = ownerId != null && uid == ownerId, IsMe = false, Value = value });
                 }
                 return members;
             }
@@ -215,10 +215,10 @@ namespace SuperBattleGolfChaosMod
                 foreach (var friend in lobby.Members)
                 {
                     ulong id = friend.Id.Value;
-                    string val = lobby.GetMemberData(friend, key);
+                    string value = lobby.GetMemberData(friend, key);
                     members.Add(new Member {
                         Id = id, PlayerGuid = id, Name = friend.Name, IsOwner = id == ownerId, IsMe = id == myId,
-                        Value = string.IsNullOrEmpty(val) ? null : val });
+                        Value = string.IsNullOrEmpty(value) ? null : value });
                 }
                 return members;
             }
