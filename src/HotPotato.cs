@@ -250,9 +250,9 @@ namespace SuperBattleGolfChaosMod {
         /// <summary>Called when a golfer releases a swing; loosing one with the holder throws the potato.</summary>
         public static void TryThrow(PlayerGolfer golfer) {
             if (!LocalHolds || flight.Live) return;
-            // This duplicates ThrowCooldown (0.8 s) so a single swing release cannot produce two
+            // This applies ThrowCooldown (0.8 s) so a single swing release cannot produce two
             // throws.
-            if (Time.time - lastThrowTime < 0.8f) return;
+            if (Time.time - lastThrowTime < ThrowCooldown) return;
             // Only a charge above 1 counts, which is an overcharged swing, as the HUD hint says. A
             // normal full swing at charge 1 does not throw.
             if (golfer.SwingNormalizedCharge <= 1f) return; // only a real swing flings it; a tap does nothing
@@ -670,7 +670,7 @@ namespace SuperBattleGolfChaosMod {
             glowGo.transform.SetParent(potato.transform, false);
             glow = glowGo.AddComponent<Light>();
             glow.type = LightType.Point;
-            glow.color = new Color(1f, 0.45f, 0.1f);
+            glow.color = WarmGlow;
             glow.range = 4f;
             glow.intensity = 3f;
         }
@@ -688,7 +688,7 @@ namespace SuperBattleGolfChaosMod {
                 BuildFallbackHud();
                 return;
             }
-            var baseFloater = slots[0].RectTransform; // the leftmost slot
+            var slot0 = slots[0].RectTransform; // the leftmost slot
             var slot1 = slots[1].RectTransform;
             var slot2 = slots[2].RectTransform;
             var canvasHud = slot1.GetComponentInParent<Canvas>();
@@ -697,7 +697,7 @@ namespace SuperBattleGolfChaosMod {
             var source = slots[1].gameObject;
             Vector3 step = slot2.position - slot1.position; // the slot pitch
             // a couple of steps to the left of the leftmost slot
-            Vector3 pos = baseFloater.position - step * 2.1f;
+            Vector3 pos = slot0.position - step * 2.1f;
             // Using worldPositionStays true keeps the clone's world transform when it is put under
             // the canvas. Its scale is then set again from slot1's world scale.
             hud = UnityEngine.Object.Instantiate(source, parent, true);
@@ -724,7 +724,7 @@ namespace SuperBattleGolfChaosMod {
                         var ic = icon.color; ic.a = 1f; icon.color = ic;
                     } else Debug.LogWarning("[ChaosMod] Slot 0: no icon image");
                 } catch (Exception e) { Debug.LogWarning("[ChaosMod] Slot 0 icon failed: " + e.Message); }
-                try { var palt = t.Field("disarmed").GetValue<Image>(); if (palt != null) palt.enabled = false; } catch { }
+                try { var disarmed = t.Field("disarmed").GetValue<Image>(); if (disarmed != null) disarmed.enabled = false; } catch { }
                 try { var counter = t.Field("usesParent").GetValue<RectTransform>(); if (counter != null) counter.gameObject.SetActive(false); } catch { }
                 try { var nameLabel = t.Field("name").GetValue<RectTransform>(); if (nameLabel != null) nameLabel.gameObject.SetActive(false); } catch { }
                 try { var sel = t.Field("selected").GetValue<CanvasGroup>(); if (sel != null) sel.alpha = 1f; } catch { }
@@ -772,7 +772,7 @@ namespace SuperBattleGolfChaosMod {
             hint.color = new Color(0.4f, 0.2f, 0.6f, 1f);
             var ho = hgo.AddComponent<RoundOutline>();
             ho.Size = 2.5f;
-            var hr = (RectTransform)hgo.transform; var pr = (RectTransform)hud.transform;
+            var hr = (RectTransform)hgo.transform;
             hr.anchorMin = hr.anchorMax = new Vector2(1f, 1f); hr.pivot = new Vector2(1f, 0f);
             hr.anchoredPosition = new Vector2(0f, 12f);
             hr.sizeDelta = new Vector2(600f, 36f);
