@@ -148,11 +148,10 @@ namespace SuperBattleGolfChaosMod
             // The next meteor comes after a random gap of 0.8 to 1.4 s, so roughly one per second.
             nextMeteor = Time.time + UnityEngine.Random.Range(MinGap, MaxGap);
 
-            Vector3 at;
+            Vector3 at = Vector3.zero;
             bool fromGolfer = false;
-            at = Vector3.zero;
 
-            // Usually the spares land wherever, but every now and then one goes straight for someone.
+            // Usually the meteors land wherever, but every now and then one goes straight for someone.
             if (UnityEngine.Random.value < NearGolferChance)
             {
                 List<PlayerInfo> golfers = new List<PlayerInfo>();
