@@ -93,7 +93,7 @@ namespace SuperBattleGolfChaosMod
                 return LightningStormEvent.TryGetPlayArea(Margin, out area);
             }
 
-            area.Expand(new Vector3(50.0f, 0.0f, 50.0f));
+            area.Expand(new Vector3(PastEdge * 2.0f, 0.0f, PastEdge * 2.0f));
             return true;
         }
 
@@ -110,11 +110,11 @@ namespace SuperBattleGolfChaosMod
             }
 
             // These defaults are used if the item settings can't be read.
-            float distanceBelow = PastEdge;
+            float heightAbove = PastEdge;
             float extra = ExtraHeight;
             try
             {
-                distanceBelow = GameManager.ItemSettings.ThunderstormDesiredHeightAboveEnvironment;
+                heightAbove = GameManager.ItemSettings.ThunderstormDesiredHeightAboveEnvironment;
                 extra = GameManager.ItemSettings.ThunderstormRadius * 1.9f;
             }
             catch
@@ -188,9 +188,9 @@ namespace SuperBattleGolfChaosMod
                         ground = Mathf.Max(hit.point.y, playerTop);
                     }
 
-                    // Height is the ground plus distanceBelow plus ExtraHeight, with a jitter of
+                    // Height is the ground plus heightAbove plus ExtraHeight, with a jitter of
                     // -2 to +4.
-                    position.y = ground + distanceBelow + ExtraHeight + Random.Range(-2.0f, 4.0f);
+                    position.y = ground + heightAbove + ExtraHeight + Random.Range(-2.0f, 4.0f);
 
                     ThunderstormCloudVfx cloud = null;
                     try
