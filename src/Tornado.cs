@@ -48,7 +48,7 @@ namespace SuperBattleGolfChaosMod
             // Only the host reads its own rolled value; clients read the copy shared through the
             // lobby, so every machine builds from the same string. Leaving the event or the game
             // makes the target empty, which tears the twister down.
-            var desired = TornadoEvent.On && !RandomEvents.OutOfGame() ? (NetworkServer.active ? TornadoEvent.HostValue : LobbySync.ReadShared("chaosmod_tornado")) : "";
+            var desired = TornadoEvent.On && !RandomEvents.OutOfGame() ? (NetworkServer.active ? TornadoEvent.HostValue : LobbySync.ReadShared(TornadoEvent.Key)) : "";
             if (desired == null) desired = "";
             // Rebuilt only when the shared string changes, so a steady value costs nothing per
             // frame; a new value fully clears the old twister first, including flung timers and
@@ -280,7 +280,7 @@ namespace SuperBattleGolfChaosMod
         Layer MakeLayer(float scale, Color tint, float spin, float rise, int queue)
         {
             // Verts is reused by Animate every frame, so no new array is allocated per frame.
-            var L = new Layer { Scale = scale, Spin = spin, Rise = rise, Mesh = new Mesh(), Verts = new Vector3[(Rows) * (Cols + 1)] };
+            var L = new Layer { Scale = scale, Spin = spin, Rise = rise, Mesh = new Mesh(), Verts = new Vector3[Rows * (Cols + 1)] };
             // The UVs never change, so build them once: U wraps round the funnel, V climbs it.
             var uvs = new Vector2[L.Verts.Length];
             for (int r = 0; r < Rows; r++)
@@ -339,13 +339,13 @@ namespace SuperBattleGolfChaosMod
                 clouds.Add(t);
             }
 
-            var a = Wild.Mat(new Color(0.33f, 0.26f, 0.18f), Color.black);   // dirt
-            var b = Wild.Mat(new Color(0.3f, 0.6f, 0.25f), Color.black);    // grass
-            var c = Wild.Mat(new Color(0.55f, 0.38f, 0.22f), Color.black);   // wood
-            blobMats.AddRange(new[] { soft, cloudMat, a, b, c });
+            var dirt = Wild.Mat(new Color(0.33f, 0.26f, 0.18f), Color.black);   // dirt
+            var grass = Wild.Mat(new Color(0.3f, 0.6f, 0.25f), Color.black);    // grass
+            var wood = Wild.Mat(new Color(0.55f, 0.38f, 0.22f), Color.black);   // wood
+            blobMats.AddRange(new[] { soft, cloudMat, dirt, grass, wood });
             for (int i = 0; i < 30; i++)
             {
-                var mat = i % 3 == 0 ? b : i % 3 == 1 ? c : a;
+                var mat = i % 3 == 0 ? grass : i % 3 == 1 ? wood : dirt;
                 var t = Arcade.Shape(i % 5 == 0 ? PrimitiveType.Sphere : PrimitiveType.Cube, visual.transform, mat).transform;
                 t.localScale = i % 3 == 1 ? new Vector3(0.18f, 0.18f, 1.2f + (i % 4) * 0.3f) : Vector3.one * (0.3f + (i % 4) * 0.15f);
                 debris.Add(t);
@@ -446,7 +446,7 @@ namespace SuperBattleGolfChaosMod
             else if (Time.time >= playerCooldown)
             {
                 // Caught within 6 units and lifted for 1.1 s, then thrown out with a 4 s cooldown.
-                if (pdist < 6f) playerLiftUntil = Time.time + 1.1f;                       // caught at the base
+                if (pdist < CoreRadius) playerLiftUntil = Time.time + 1.1f;                       // caught at the base
                 else if (pdist < PullRadius)
                 {
                     // Falls back to looking up a Rigidbody component when the player exposes none.
