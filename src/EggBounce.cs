@@ -82,7 +82,7 @@ namespace SuperBattleGolfChaosMod
                 roll.Half = half;
                 // New size and lean every half cycle, so no wobble feels like
                 // the one before it.
-                roll.Amp = Random.Range(0.5f, RadPerMetre);
+                roll.Amp = Random.Range(0.5f, 1.3f);
                 // Lean drifts by at most 0.2 each half cycle and is held within ±0.5 so the ball
                 // does not curl off to one side.
                 roll.Bias = Mathf.Clamp(roll.Bias + Random.Range(-0.2f, 0.2f), -0.5f, 0.5f);
