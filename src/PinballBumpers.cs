@@ -105,12 +105,12 @@ namespace SuperBattleGolfChaosMod
 
         private void Build(string data)
         {
-            string[] p = data.Split('|');
+            string[] parts = data.Split('|');
             float hx, hy, hz;
             int seed;
             // A malformed or short payload builds nothing, but built still takes the value so it
             // is not retried every frame.
-            if (p.Length < 5 || !int.TryParse(p[1], out seed) || !Wild.P(p[2], out hx) || !Wild.P(p[3], out hy) || !Wild.P(p[4], out hz))
+            if (parts.Length < 5 || !int.TryParse(parts[1], out seed) || !Wild.P(parts[2], out hx) || !Wild.P(parts[3], out hy) || !Wild.P(parts[4], out hz))
                 return;
 
             Vector3 center = new Vector3(hx, hy, hz);
@@ -124,18 +124,18 @@ namespace SuperBattleGolfChaosMod
                 float a = (float)rng.NextDouble() * Mathf.PI * 2f;
                 // Distance from the hole is 3.5 to 16.5 units, so the cup itself is never blocked.
                 float d = 3.5f + (float)rng.NextDouble() * 13f;
-                Vector3 p2 = center + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * d;
+                Vector3 spot = center + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * d;
                 RaycastHit hit;
                 // A normal with y below 0.8 is a slope steeper than about 37 degrees, so bumpers
                 // stay on fairly flat ground.
-                if (!Wild.Ground(p2, out hit) || hit.normal.y < 0.8f)
+                if (!Wild.Ground(spot, out hit) || hit.normal.y < 0.8f)
                     continue;
-                p2 = hit.point;
-                if (Mathf.Abs(p2.y - center.y) > 6f || !Wild.AboveWater(p2) || !Wild.InBounds(p2))
+                spot = hit.point;
+                if (Mathf.Abs(spot.y - center.y) > 6f || !Wild.AboveWater(spot) || !Wild.InBounds(spot))
                     continue;
                 bool crowded = false;
                 foreach (Bumper o in bumpers)
-                    if (Wild.HorizontalDistance(o.Pos, p2) < 4f)
+                    if (Wild.HorizontalDistance(o.Pos, spot) < 4f)
                     {
                         crowded = true;
                         break;
@@ -144,7 +144,7 @@ namespace SuperBattleGolfChaosMod
                     continue;
                 // Colour is picked by index, so the order of accepted spots decides the colours
                 // and they cycle every six.
-                bumpers.Add(Make(p2, Colors[bumpers.Count % Colors.Length]));
+                bumpers.Add(Make(spot, Colors[bumpers.Count % Colors.Length]));
             }
             Debug.Log("[ChaosMod] Pinball Bumpers: " + bumpers.Count + " bumpers around the hole");
         }
