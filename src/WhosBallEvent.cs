@@ -108,8 +108,7 @@ namespace SuperBattleGolfChaosMod
                 foreach (var r in ball.GetComponentsInChildren<Renderer>(true))
                 {
                     if (r == null) continue;
-                    string rn = r.gameObject.name;
-                    if (rn.StartsWith("ChaosModEgg")) { customShape = true; continue; }
+                    if (r.gameObject.name.StartsWith("ChaosModEgg")) { customShape = true; continue; }
                     if (r.gameObject == st.Proxy) continue;
                     // Renderers that were already off are not recorded, so Clear never turns on
                     // one something else had hidden. After the first pass each renderer is off, so
