@@ -133,18 +133,18 @@ namespace SuperBattleGolfChaosMod
         /// </summary>
         public static HashSet<ulong> Leaders()
         {
-            var w = new HashSet<ulong>();
+            var leaders = new HashSet<ulong>();
             try
             {
                 var ordered = new List<CourseManager.PlayerState>();
                 foreach (var s in CourseManager.PlayerStates) ordered.Add(s);
-                if (ordered.Count <= 1) return w;
+                if (ordered.Count <= 1) return leaders;
                 ordered.Sort((a, b) => a.CompareTo(b));
-                foreach (var s in ordered) if (s.CompareTo(ordered[0]) == 0) w.Add(s.playerGuid);
-                if (w.Count == ordered.Count) w.Clear(); // Everyone tied is nobody's lead.
+                foreach (var s in ordered) if (s.CompareTo(ordered[0]) == 0) leaders.Add(s.playerGuid);
+                if (leaders.Count == ordered.Count) leaders.Clear(); // Everyone tied is nobody's lead.
             }
             catch { }
-            return w;
+            return leaders;
         }
 
         // Puts a volume on the same layer as the game's base post-processing volume.
