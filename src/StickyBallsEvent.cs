@@ -134,7 +134,7 @@ namespace SuperBattleGolfChaosMod
         /// and stops it spinning off if the carrier jolts, so only a real hit
         /// knocks it loose.
         /// </summary>
-        /// <param name="ball">The instance.</param>
+        /// <param name="ball">The ball.</param>
         public static void Hold(GolfBall ball)
         {
             Stuck state;
