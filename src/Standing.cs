@@ -45,7 +45,7 @@ namespace SuperBattleGolfChaosMod
         {
             PlayerInfo me = Wild.Me();
             // 0 when there's no local player or id.
-            return (ulong)(me != null && me.PlayerId != null ? me.PlayerId.Guid : 0L);
+            return me != null && me.PlayerId != null ? me.PlayerId.Guid : 0UL;
         }
 
         /// <summary>
