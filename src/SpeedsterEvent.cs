@@ -30,7 +30,7 @@ namespace SuperBattleGolfChaosMod
         {
             // Both events multiply together, so with Double Time and Speedster on at once the
             // world runs at 2 × 0.5 = 1, normal speed.
-            get { return (DoubleTimeEvent.On ? 2f : 1f) * (SpeedsterEvent.On ? SpeedsterEvent.WorldSpeed : 1f); }
+            get { return (DoubleTimeEvent.On ? DoubleTimeEvent.Speed : 1f) * (SpeedsterEvent.On ? SpeedsterEvent.WorldSpeed : 1f); }
         }
 
         public static void Apply()
