@@ -74,9 +74,9 @@ namespace SuperBattleGolfChaosMod
                 // Knocking yourself out scores nothing.
                 if (victim == null || victim.PlayerId == null || responsiblePlayer == null || responsiblePlayer == victim) return;
 
-                float now;
+                float previous;
                 // Knockouts of the same victim less than 1 s apart award only once.
-                if (last.TryGetValue(victim.PlayerId.Guid, out now) && Time.time - now < 1f) return;  // one knockout, one award
+                if (last.TryGetValue(victim.PlayerId.Guid, out previous) && Time.time - previous < 1f) return;  // one knockout, one award
                 last[victim.PlayerId.Guid] = Time.time;
 
                 // The leader is read at knockout time; several events can award for the same
