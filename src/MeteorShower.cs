@@ -94,7 +94,7 @@ namespace SuperBattleGolfChaosMod
             {
                 if (i > 0) data.Append(';');
                 Vector4 r = hostRocks[i];
-                data.Append(Wild.F(r.x)).Append(',').Append(Wild.F(r.y)).Append(',').Append(Wild.F(r.z)).Append(',').Append(Wild.F(r.w));
+                data.Append(Wild.FormatFloat(r.x)).Append(',').Append(Wild.FormatFloat(r.y)).Append(',').Append(Wild.FormatFloat(r.z)).Append(',').Append(Wild.FormatFloat(r.w));
             }
             LobbySync.HostShare(KeyRocks, data.ToString());
         }
@@ -268,7 +268,7 @@ namespace SuperBattleGolfChaosMod
                     {
                         string[] f = item.Split(',');
                         float x, y, z, s;
-                        if (f.Length == 4 && Wild.P(f[0], out x) && Wild.P(f[1], out y) && Wild.P(f[2], out z) && Wild.P(f[3], out s))
+                        if (f.Length == 4 && Wild.TryParseFloat(f[0], out x) && Wild.TryParseFloat(f[1], out y) && Wild.TryParseFloat(f[2], out z) && Wild.TryParseFloat(f[3], out s))
                             want.Add(new Vector4(x, y, z, s));
                     }
                 }

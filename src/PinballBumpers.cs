@@ -29,7 +29,7 @@ namespace SuperBattleGolfChaosMod
             Vector3 hole = GolfHoleManager.MainHole.transform.position;
             // Payload is session|seed|hole x|hole y|hole z. Clients rebuild from the seed, so
             // every machine lays out the same ring without sending bumper positions.
-            HostValue = LobbySync.Session + "|" + Arcade.Next(1000000) + "|" + Wild.F(hole.x) + "|" + Wild.F(hole.y) + "|" + Wild.F(hole.z);
+            HostValue = LobbySync.Session + "|" + Arcade.Next(1000000) + "|" + Wild.FormatFloat(hole.x) + "|" + Wild.FormatFloat(hole.y) + "|" + Wild.FormatFloat(hole.z);
             LobbySync.HostShare(Key, HostValue);
         }
 
@@ -110,7 +110,7 @@ namespace SuperBattleGolfChaosMod
             int seed;
             // A malformed or short payload builds nothing, but built still takes the value so it
             // is not retried every frame.
-            if (parts.Length < 5 || !int.TryParse(parts[1], out seed) || !Wild.P(parts[2], out hx) || !Wild.P(parts[3], out hy) || !Wild.P(parts[4], out hz))
+            if (parts.Length < 5 || !int.TryParse(parts[1], out seed) || !Wild.TryParseFloat(parts[2], out hx) || !Wild.TryParseFloat(parts[3], out hy) || !Wild.TryParseFloat(parts[4], out hz))
                 return;
 
             Vector3 center = new Vector3(hx, hy, hz);

@@ -33,7 +33,7 @@ namespace SuperBattleGolfChaosMod
                 var rb = __instance.AsEntity.Rigidbody;
                 var hs = settingsRef(__instance);
                 // Doubling the wind is what makes balls feel lighter during the event.
-                var wind = WindManager.Wind * 2f;
+                var wind = WindManager.Wind * FeatherweightEvent.WindMultiplier;
                 // The wind is split into the part along the ball's flight and the part across it,
                 // so each can take its own factor from the hittable settings. A zero velocity
                 // leaves the whole wind as crosswind.

@@ -168,7 +168,7 @@ namespace SuperBattleGolfChaosMod
             // z.
             if (parts.Length < 5 || !int.TryParse(parts[1], out seed)
                 || !double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var t0v)
-                || !Wild.P(parts[3], out var centerX) || !Wild.P(parts[4], out var centerZ)) return;
+                || !Wild.TryParseFloat(parts[3], out var centerX) || !Wild.TryParseFloat(parts[4], out var centerZ)) return;
             t0 = t0v;
             center = new Vector3(centerX, 0f, centerZ);
 
@@ -339,9 +339,9 @@ namespace SuperBattleGolfChaosMod
                 clouds.Add(t);
             }
 
-            var dirt = Wild.Mat(new Color(0.33f, 0.26f, 0.18f), Color.black);   // dirt
-            var grass = Wild.Mat(new Color(0.3f, 0.6f, 0.25f), Color.black);    // grass
-            var wood = Wild.Mat(new Color(0.55f, 0.38f, 0.22f), Color.black);   // wood
+            var dirt = Wild.Mat(new Color(0.33f, 0.26f, 0.18f), Color.black);
+            var grass = Wild.Mat(new Color(0.3f, 0.6f, 0.25f), Color.black);
+            var wood = Wild.Mat(new Color(0.55f, 0.38f, 0.22f), Color.black);
             blobMats.AddRange(new[] { soft, cloudMat, dirt, grass, wood });
             for (int i = 0; i < 30; i++)
             {

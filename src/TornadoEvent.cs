@@ -33,7 +33,7 @@ namespace SuperBattleGolfChaosMod
             // start moment; y is left out.
             HostValue = LobbySync.Session + "|" + Arcade.Next(1000000) + "|" +
                         NetworkTime.time.ToString("0.000", CultureInfo.InvariantCulture) + "|" +
-                        Wild.F(s.x) + "|" + Wild.F(s.z);
+                        Wild.FormatFloat(s.x) + "|" + Wild.FormatFloat(s.z);
             LobbySync.HostShare(Key, HostValue);
         }
 

@@ -38,12 +38,12 @@ namespace SuperBattleGolfChaosMod
         /// "R" gives the shortest text that reads back as exactly the same float, so a value
         /// shared through the lobby compares equal on every machine.
         /// </summary>
-        public static string F(float v)
+        public static string FormatFloat(float v)
         {
             return v.ToString("R", CultureInfo.InvariantCulture);
         }
 
-        public static bool P(string s, out float v)
+        public static bool TryParseFloat(string s, out float v)
         {
             return float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
         }
